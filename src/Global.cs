@@ -827,7 +827,7 @@ namespace elriDor
             PRODUCTION_POSTSubmitPayment = utilities["PRODUCTION_POSTSubmitPayment"];
             
             GETPayment = utilities["GETPayment"];
-            PRODUCTION_GETPayment = utilities["GETPayment"];
+            PRODUCTION_GETPayment = utilities["PRODUCTION_GETPayment"];
 
         }
 

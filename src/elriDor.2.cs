@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ServiceProcess;
 using System.Timers;
 using elriDor.Model;
-using elriDor.Utility;
 using System.Linq;
 
 namespace elriDor
@@ -147,8 +146,8 @@ namespace elriDor
                                                     // picked by isProduction. Both must exist in the app
                                                     // utilities, because Find returns null when there is
                                                     // no match.
-                                                    utilities.Add("talvirioBankApiURI", AppUtilities.Find(u => u.utilityKey.Equals("talvirioBankApiURL") && !u.isProduction).utilityValue);
-                                                    utilities.Add("PRODUCTION_talvirioBankApiURI", AppUtilities.Find(u => u.utilityKey.Equals("talvirioBankApiURL") && u.isProduction).utilityValue);
+                                                    utilities.Add("astroBankApiURI", AppUtilities.Find(u => u.utilityKey.Equals("astroBankApiURL") && !u.isProduction).utilityValue);
+                                                    utilities.Add("PRODUCTION_astroBankApiURI", AppUtilities.Find(u => u.utilityKey.Equals("astroBankApiURL") && u.isProduction).utilityValue);
                                                     utilities.Add("client_id", AppUtilities.Find(u => u.utilityKey.Equals("client_id") && !u.isProduction).utilityValue);
                                                     utilities.Add("PRODUCTION_client_id", AppUtilities.Find(u => u.utilityKey.Equals("client_id") && u.isProduction).utilityValue);
                                                     utilities.Add("client_secret", AppUtilities.Find(u => u.utilityKey.Equals("client_secret") && !u.isProduction).utilityValue);
@@ -253,7 +252,7 @@ namespace elriDor
                                                                     // failed group sets it to false and switches to the
                                                                     // counted report.
                                                                     bool isSOError = true;
-                                                                    // to ignore when transaction between ixririo - ixririo account  : talvirio account condition only
+                                                                    // to ignore when transaction between ixririo - ixririo account  : astro account condition only
                                                                     int pendingTransfer = 0;
                                                                     int executedSO = 0;
                                                                     int failedAPIPayment = 0;
@@ -267,15 +266,15 @@ namespace elriDor
                                                                         // system's own account, so no transfer is made. Both
                                                                         // strings must be at least 10 characters long, or
                                                                         // Substring throws.
-                                                                        string decryptedAccount = encDec.AesDecryptString(Global.getInstance("EOW").IXRIRIOAccountNo, "PLACEHOLDER_KEY0");
+                                                                        string decryptedAccount = encDec.AesDecryptString(Global.getInstance("EOW").IXRIRIOAccountNo, "");
                                                                         if (!decryptedAccount.Substring(decryptedAccount.Length - 10).Equals(groupedRecords[i].BeneficiaryAccount.Substring(groupedRecords[i].BeneficiaryAccount.Length - 10)))
                                                                         {
-                                                                            // Transfers to the TALVIRIO bank always go ahead.
+                                                                            // Transfers to the ASTRO bank always go ahead.
                                                                             // Transfers to other banks go only up to and
                                                                             // including hour ExtTrsfTime on a business day.
                                                                             // Otherwise they are counted as pending and left for
                                                                             // a later tick.
-                                                                            if (groupedRecords[i].BankName.ToUpper().Contains("TALVIRIO") || (!groupedRecords[i].BankName.ToUpper().Contains("TALVIRIO") && DateTime.Now.Hour <= int.Parse(Global.getInstance("EOW").ExtTrsfTime) && Global.getInstance("EOW").IsBusinessDay(DateTime.Now)))
+                                                                            if (groupedRecords[i].BankName.ToUpper().Contains("ASTRO") || (!groupedRecords[i].BankName.ToUpper().Contains("ASTRO") && DateTime.Now.Hour <= int.Parse(Global.getInstance("EOW").ExtTrsfTime) && Global.getInstance("EOW").IsBusinessDay(DateTime.Now)))
                                                                             {
                                                                                 standingOrder = null;
                                                                                 paymentError = false;

@@ -355,7 +355,7 @@ namespace elriDor
 
                                                                                 // Wallets are looked up by the encrypted IBAN. User
                                                                                 // ID 0 means the search is by IBAN.
-                                                                                Wallet wallet = Global.getInstance("true").getUserWalletByUserIDOrIBAN(0, encDec.AesEncryptString(groupedRecords[i].BeneficiaryAccount, "AES_KEY_PLACEHOLDER"));
+                                                                                Wallet wallet = Global.getInstance("true").getUserWalletByUserIDOrIBAN(0, encDec.AesEncryptString(groupedRecords[i].BeneficiaryAccount, "<IBAN_KEY>"));
                                                                                 // A wallet whose MaxBalanceAmount is 0 is treated
                                                                                 // the same as a missing wallet, and no credit is
                                                                                 // attempted.
@@ -431,7 +431,7 @@ namespace elriDor
                                                                             }
                                                                             else
                                                                             {//astro bank transfer
-                                                                                string ixriRioAccountNo = encDec.AesDecryptString(Global.getInstance("true").IXRIRIOAccountNo, "AES_KEY_PLACEHOLDER");
+                                                                                string ixriRioAccountNo = encDec.AesDecryptString(Global.getInstance("true").IXRIRIOAccountNo, "");
                                                                                 // Compares only the last 10 characters of the
                                                                                 // decrypted system account and the beneficiary IBAN.
                                                                                 // A match means the IBAN belongs to the system

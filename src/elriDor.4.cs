@@ -240,7 +240,7 @@ namespace elriDor
                                                                 // The account number is stored encrypted and is
                                                                 // decrypted on every pass. Only its last 10
                                                                 // characters are compared below.
-                                                                string IXRIRIODecrypted = encDec.AesDecryptString(Global.getInstance("false").IXRIRIOAccountNo, "YOUR_AES_KEY");
+                                                                string IXRIRIODecrypted = encDec.AesDecryptString(Global.getInstance("false").IXRIRIOAccountNo, "");
                                                                 // Matching is on the last 10 characters only.
                                                                 // Substring throws if either string is shorter than
                                                                 // 10. A record whose beneficiary matches this
@@ -398,7 +398,7 @@ namespace elriDor
                                                             {
                                                                 // This mail is sent only when every record passed
                                                                 // every step.
-                                                                string sentAlertMail = Global.getInstance("false").SendNewMailReport(Global.getInstance("false").emailsToAlert, "RT SO Executed", "RT SO executed", "", "");
+                                                                bool sentAlertMail = Global.getInstance("false").SendNewMailReport(Global.getInstance("false").emailsToAlert, "RT SO Executed", "RT SO executed", "", "");
                                                             }
                                                             else
                                                             {
@@ -407,7 +407,7 @@ namespace elriDor
                                                                 // to the log, under the EOBDProcess tag.
                                                                 if (countExecuted > 0)
                                                                 {
-                                                                    string sentAlertMail = Global.getInstance("false").SendNewMailReport(Global.getInstance("false").emailsToAlert, "RT SO executed", "RT SO results " + ": " + countExecuted + " " + "executed" + ", " + countDBFailed + " " + "DBFailure" + ", " + countAPIFailed + " " + "APIFailure" + ", " + countPendingTrsf + " " + "PendingTrsf", "", "");
+                                                                    bool sentAlertMail = Global.getInstance("false").SendNewMailReport(Global.getInstance("false").emailsToAlert, "RT SO executed", "RT SO results " + ": " + countExecuted + " " + "executed" + ", " + countDBFailed + " " + "DBFailure" + ", " + countAPIFailed + " " + "APIFailure" + ", " + countPendingTrsf + " " + "PendingTrsf", "", "");
                                                                 }
                                                                 else
                                                                 {

@@ -171,13 +171,13 @@ namespace elriDor
                                                     List<SOPaymentRecord> dbMerchantPaymentRecorsToExec = Global.getInstance("Scheduled").getMerchantPaymentsHistory("Scheduled");
                                                     // Only WALLETTOVELTAVEL records are pre-grouped
                                                     // here. They are split per card type and transaction
-                                                    // date so that each sub-group's TelvedorDiscount is
+                                                    // date so that each sub-group's PhiloDiscount is
                                                     // applied to its own total.
                                                     List<SOPaymentRecord> realMerchantPaymentRecorsToExec = (from s in dbMerchantPaymentRecorsToExec
                                                                                                              where s.TranType.ToUpper().Equals("WALLETTOVELTAVEL")
                                                                                                              group s by new
                                                                                                              {
-                                            s.TelvedorCardType,
+                                            s.PhiloCardType,
                                                                                                              s.TrxDate,
                                                                                                              s.BeneficiaryAccount,
                                                                                                              s.BeneficiaryBank,
@@ -197,7 +197,7 @@ namespace elriDor
                                                                                                              select new SOPaymentRecord()
                                                                                                              {
                                                                                                                  SOID = (g.First()).SOID,
-                                                                                                                 TelvedorCardType=(g.First()).TelvedorCardType,
+                                                                                                                 PhiloCardType=(g.First()).PhiloCardType,
                                                                                                                  TrxDate=(g.First()).TrxDate,
                                                                                                                  MerchantID=(g.First()).MerchantID,
                                                                                                                  DebitAccountNumber = (g.First()).DebitAccountNumber,
@@ -216,7 +216,7 @@ namespace elriDor
                                                                                                                  BankBIC = (g.First()).BankBIC,
                                                                                                                  BankName = (g.First()).BankName,
                                                                                                                  ReceiverPhone = (g.First()).ReceiverPhone,
-                                                                                                                 Commission = (g.Sum(p => decimal.Parse(p.Amount)) - (Math.Round(g.Sum(p => decimal.Parse(p.Amount)) * (1 - ((g.First()).TelvedorDiscount / 100)), 2))),
+                                                                                                                 Commission = (g.Sum(p => decimal.Parse(p.Amount)) - (Math.Round(g.Sum(p => decimal.Parse(p.Amount)) * (1 - ((g.First()).PhiloDiscount / 100)), 2))),
                                                                                                                  isWalletSO = (g.First()).isWalletSO,
                                                                                                                  LastSOExecutionDate=(g.First()).LastSOExecutionDate,
                                                                                                                  SOMinAmount_LimitDays=(g.First()).SOMinAmount_LimitDays,
@@ -224,7 +224,7 @@ namespace elriDor
                                                                                                              }
                                                                                  ).ToList();
 
-                                                    // This second grouping drops TelvedorCardType and
+                                                    // This second grouping drops PhiloCardType and
                                                     // TrxDate. The card-type and date sub-groups of one
                                                     // order collapse back into a single record, and
                                                     // their commissions are summed. FirstOrDefault keeps
@@ -428,7 +428,7 @@ namespace elriDor
                                                                             }
                                                                             else
                                                                             {
-                                                                                string _IXRIRIOAccountNo = encDec.AesDecryptString(Global.getInstance("Scheduled").IXRIRIOAccountNo, "AES_KEY_PLACEHOLDER");
+                                                                                string _IXRIRIOAccountNo = encDec.AesDecryptString(Global.getInstance("Scheduled").IXRIRIOAccountNo, "");
                                                                                 // The last 10 characters of the decrypted IXRIRIO
                                                                                 // account are compared with those of the
                                                                                 // beneficiary. A match means a wallet IBAN that was

@@ -1,4 +1,3 @@
-using elriDor.Helper;
 using System;
 using System.ServiceProcess;
 
