@@ -23,26 +23,12 @@ namespace elriDor.Tests
         [Fact]
         public void PaysEachMerchantsDueTransactionsAndRecordsTheStandingOrders()
         {
-            // 2% of each transaction less its tips, rounded up to the cent; the tips are paid on.
-            int astro = Fixture.AddMerchant("EOBD", "GR1601101250000000012345671", 1, 2m, minAmount: 10);
-            Fixture.AddTransaction(astro, 100m);
-            Fixture.AddTransaction(astro, 50m, tips: 5m);
-            // A static commission is a fixed amount per transaction.
-            int national = Fixture.AddMerchant("EOBD", "GR1601101250000000054321672", 2, 1.5m, isStaticCommission: true);
-            Fixture.AddTransaction(national, 80m);
-            Fixture.AddTransaction(national, 20m);
+            int[] merchants = Fixture.AddTwoMerchants("EOBD");
             int mailsBefore = Fixture.Mails().Count;
 
             Tick();
 
-            Assert.Equal(147.10m, Fixture.PaidAtBank(astro));
-            Assert.Equal(97.00m, Fixture.PaidAtBank(national));
-            var orders = Fixture.Query(Fixture.SOExec, "select merchantid, sotype, totalamount, totalcommission, totalnbrofrecords from so_history order by totalamount desc");
-            Assert.Equal(new object[] { astro, "EOBD", 147.10m, 2.90m, 2 }, orders[0].Values);
-            Assert.Equal(new object[] { national, "EOBD", 97.00m, 3.00m, 2 }, orders[1].Values);
-            Assert.Equal(2, Fixture.Reconciled(astro));
-            Assert.Equal(2, Fixture.Reconciled(national));
-            Assert.Equal(0, Convert.ToInt32(Fixture.Scalar(Fixture.SOExec, "select count(*) from merchant_so where lastsodate is null")));
+            Fixture.AssertTwoMerchantsPaid(merchants, "EOBD");
             var mail = Fixture.Mails().Skip(mailsBefore).Single();
             Assert.Contains("To: backoffice@localhost", mail);
             Assert.Contains("Subject: EOBD SO Executed", mail);

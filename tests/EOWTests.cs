@@ -23,25 +23,15 @@ namespace elriDor.Tests
         [Fact]
         public void PaysEachMerchantsWeekAndRecordsTheStandingOrders()
         {
-            int astro = Fixture.AddMerchant("EOW", "GR1601101250000000012345671", 1, 2m);
-            Fixture.AddTransaction(astro, 100m);
-            Fixture.AddTransaction(astro, 50m, tips: 5m);
-            int national = Fixture.AddMerchant("EOW", "GR1601101250000000054321672", 2, 1.5m, isStaticCommission: true);
-            Fixture.AddTransaction(national, 80m);
-            Fixture.AddTransaction(national, 20m);
+            int[] merchants = Fixture.AddTwoMerchants("EOW");
             int mailsBefore = Fixture.Mails().Count;
 
             Tick();
 
-            Assert.Equal(147.10m, Fixture.PaidAtBank(astro));
-            Assert.Equal(97.00m, Fixture.PaidAtBank(national));
-            var orders = Fixture.Query(Fixture.SOExec, "select merchantid, sotype, totalamount, totalcommission, totalnbrofrecords from so_history order by totalamount desc");
-            Assert.Equal(new object[] { astro, "EOW", 147.10m, 2.90m, 2 }, orders[0].Values);
-            Assert.Equal(new object[] { national, "EOW", 97.00m, 3.00m, 2 }, orders[1].Values);
-            Assert.Equal(2, Fixture.Reconciled(astro));
-            Assert.Equal(2, Fixture.Reconciled(national));
-            Assert.Equal(0, Convert.ToInt32(Fixture.Scalar(Fixture.SOExec, "select count(*) from merchant_so where lastsodate is null")));
-            Assert.Contains("Subject: EOW SO Execution", Fixture.Mails().Skip(mailsBefore).Single());
+            Fixture.AssertTwoMerchantsPaid(merchants, "EOW");
+            var mail = Fixture.Mails().Skip(mailsBefore).Single();
+            Assert.Contains("To: backoffice@localhost", mail);
+            Assert.Contains("Subject: EOW SO Execution", mail);
         }
 
         [Fact]

@@ -106,11 +106,40 @@ namespace elriDor.Tests
             return merchantId;
         }
 
-        /// <summary>An approved, unreconciled transaction paid to the merchant; returns its TranSimID.</summary>
-        public static long AddTransaction(int merchantId, decimal amount, decimal tips = 0, string tranType = "WALLETTOMERCHANT")
+        /// <summary>
+        /// Two merchants with standing orders of one type: one paid at the ASTRO bank with 2% of each
+        /// transaction less its tips, rounded up to the cent (100 and 50 with 5 tips: 147.10 paid, 2.90
+        /// kept), one at another bank with a static commission of 1.50 a transaction (80 and 20: 97.00 paid).
+        /// </summary>
+        public static int[] AddTwoMerchants(string soType)
         {
-            return (long)Scalar(SOExec, "insert into transactions (merchantid, amount, cramount, tips, trantype) output inserted.transimid values (@merchant, @amount, @amount, @tips, @type)",
-                "@merchant", merchantId, "@amount", amount, "@tips", tips, "@type", tranType);
+            int astro = AddMerchant(soType, "GR1601101250000000012345671", 1, 2m);
+            AddTransaction(astro, 100m);
+            AddTransaction(astro, 50m, tips: 5m);
+            int national = AddMerchant(soType, "GR1601101250000000054321672", 2, 1.5m, isStaticCommission: true);
+            AddTransaction(national, 80m);
+            AddTransaction(national, 20m);
+            return new[] { astro, national };
+        }
+
+        /// <summary>What a job has done with the two merchants of <see cref="AddTwoMerchants"/>.</summary>
+        public static void AssertTwoMerchantsPaid(int[] merchants, string soType)
+        {
+            Assert.Equal(147.10m, PaidAtBank(merchants[0]));
+            Assert.Equal(97.00m, PaidAtBank(merchants[1]));
+            var orders = Query(SOExec, "select merchantid, sotype, totalamount, totalcommission, totalnbrofrecords from so_history order by totalamount desc");
+            Assert.Equal(new object[] { merchants[0], soType, 147.10m, 2.90m, 2 }, orders[0].Values);
+            Assert.Equal(new object[] { merchants[1], soType, 97.00m, 3.00m, 2 }, orders[1].Values);
+            Assert.All(merchants, merchant => Assert.Equal(2, Reconciled(merchant)));
+            Assert.Equal(0, Convert.ToInt32(Scalar(SOExec, "select count(*) from merchant_so where lastsodate is null")));
+        }
+
+        /// <summary>An approved, unreconciled transaction paid to the merchant; returns its TranSimID.</summary>
+        public static long AddTransaction(int merchantId, decimal amount, decimal tips = 0, string tranType = "WALLETTOMERCHANT",
+            string cardType = null, decimal? cardDiscount = null)
+        {
+            return (long)Scalar(SOExec, "insert into transactions (merchantid, amount, cramount, tips, trantype, philocardtype, philodiscount) output inserted.transimid values (@merchant, @amount, @amount, @tips, @type, @card, @discount)",
+                "@merchant", merchantId, "@amount", amount, "@tips", tips, "@type", tranType, "@card", cardType, "@discount", cardDiscount);
         }
 
         public static int Reconciled(int merchantId)
@@ -118,13 +147,18 @@ namespace elriDor.Tests
             return Convert.ToInt32(Scalar(SOExec, "select count(*) from transactions where merchantid = @merchant and isReconciled = 1", "@merchant", merchantId));
         }
 
+        /// <summary>The amounts of the merchant's standing order payments, as the bank stand-in holds them, smallest first.</summary>
+        public static List<decimal> PaidAtBankAll(int merchantId)
+        {
+            var paymentIds = Query(SOExec, "select e.PaymentId from External_Payments e join so_history h on h.maptotrans = e.maptotrans where h.merchantid = @merchant", "@merchant", merchantId)
+                .Select(row => (string)row["PaymentId"]).ToList();
+            return BankPayments().Where(p => paymentIds.Contains((string)p["PaymentId"])).Select(p => Convert.ToDecimal(p["TotalAmount"])).OrderBy(a => a).ToList();
+        }
+
         /// <summary>The amount of the merchant's one standing order payment, as the bank stand-in holds it.</summary>
         public static decimal PaidAtBank(int merchantId)
         {
-            var payments = Query(SOExec, "select e.PaymentId from External_Payments e join so_history h on h.maptotrans = e.maptotrans where h.merchantid = @merchant", "@merchant", merchantId);
-            Assert.Single(payments);
-            var payment = BankPayments().Single(p => (string)p["PaymentId"] == (string)payments[0]["PaymentId"]);
-            return Convert.ToDecimal(payment["TotalAmount"]);
+            return PaidAtBankAll(merchantId).Single();
         }
 
         /// <summary>The payments that the bank stand-in holds, asked of its API as the service asks it.</summary>
