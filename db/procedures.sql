@@ -32,8 +32,6 @@ $$;
 
 -- RT, EOBD, EOW, Scheduled: approved, unreconciled transactions of the merchants whose
 -- ACTIVE standing order has this SO type, one row per transaction.
--- The caller decrypts iban and ReceiverPhone even when null (as ""), which throws under Mono:
--- a null ReceiverPhone is returned as the ciphertext of "" under the key "<PHONE_KEY>".
 create function getmerchantpaymentshistory(sotype text)
 returns table (merchantid integer, soid integer, cramount numeric, iban text, bic text, name text,
                country text, currency text, commission numeric, tips numeric, realcommission numeric,
@@ -162,7 +160,8 @@ $$;
 
 -- Rec, payment EXECUTED: marks the standing order(s) of these transactions executed, their
 -- transactions reconciled, and takes the paid amount off the IXRIRIO system account.
--- Returns one row (the balance log text), or no row when there was nothing to reconcile.
+-- Returns one row (the balance log text), or no row when there was nothing to reconcile
+-- or a transaction of the order is missing.
 create function reconcileso(transimids text)
 returns table (logbalance text)
 language plpgsql as $$
@@ -172,6 +171,11 @@ declare
   sos text;
   acc record;
 begin
+  -- an order whose transactions are not all there is not reconciled
+  if (select count(*) from transactions t where t.transimid = any (transimid_list(reconcileso.transimids)))
+     <> cardinality(transimid_list(reconcileso.transimids)) then
+    return;
+  end if;
   with done as (
     update so_history h set isexecuted = true
     where h.maptotrans = trim(reconcileso.transimids) and not h.isexecuted

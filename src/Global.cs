@@ -4025,6 +4025,7 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
                     if (!reader.HasRows)
                     {
                         transError = true;
+                        reader.Close();
                     }
                     else
                     {

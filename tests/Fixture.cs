@@ -164,16 +164,34 @@ namespace elriDor.Tests
         /// <summary>The payments that the bank stand-in holds, asked of its API as the service asks it.</summary>
         public static List<Dictionary<string, object>> BankPayments()
         {
-            var json = new JavaScriptSerializer();
-            using (var web = new WebClient())
+            using (var web = BankClient())
             {
-                web.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                var token = json.Deserialize<Dictionary<string, object>>(web.UploadString("http://127.0.0.1:8085/oauth2/token",
-                    "client_id=elridor-client&client_secret=elridor-secret&grant_type=password&scope=payments&username=elridor&password=elridor-pass"));
-                web.Headers[HttpRequestHeader.Authorization] = token["token_type"] + " " + token["access_token"];
-                web.Headers["X-IBM-Client-Id"] = "elridor-client";
-                return json.Deserialize<List<Dictionary<string, object>>>(web.DownloadString("http://127.0.0.1:8085/payments"));
+                return new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(web.DownloadString("http://127.0.0.1:8085/payments"));
             }
+        }
+
+        /// <summary>A payment initiated at the bank stand-in and not submitted; returns its id.</summary>
+        public static string InitiatePaymentAtBank()
+        {
+            using (var web = BankClient())
+            {
+                web.Headers[HttpRequestHeader.ContentType] = "application/json";
+                string payment = web.UploadString("http://127.0.0.1:8085/payments", "{\"BeneficiaryDetails\":{\"BeneficiaryIBAN\":\"GR1601101250000000012345671\",\"BeneficiaryName\":\"TEST\"},"
+                    + "\"PaymentIBAN\":\"GR1601101250000000012300695\",\"InstructedCCY\":\"EUR\",\"ValueDate\":\"2026-12-14\",\"InstructedAmount\":10}");
+                return (string)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(payment)["PaymentId"];
+            }
+        }
+
+        private static WebClient BankClient()
+        {
+            var json = new JavaScriptSerializer();
+            var web = new WebClient();
+            web.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+            var token = json.Deserialize<Dictionary<string, object>>(web.UploadString("http://127.0.0.1:8085/oauth2/token",
+                "client_id=elridor-client&client_secret=elridor-secret&grant_type=password&scope=payments&username=elridor&password=elridor-pass"));
+            web.Headers[HttpRequestHeader.Authorization] = token["token_type"] + " " + token["access_token"];
+            web.Headers["X-IBM-Client-Id"] = "elridor-client";
+            return web;
         }
 
         /// <summary>The mails in the SMTP stand-in's outbox, oldest first.</summary>
