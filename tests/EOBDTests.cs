@@ -61,5 +61,34 @@ namespace elriDor.Tests
             Assert.Equal(1, Fixture.Reconciled(astro));
             Assert.Equal(98.00m, Fixture.PaidAtBank(astro));
         }
+
+        [Fact]
+        public void CreditsAWalletStandingOrderToTheWallet()
+        {
+            int user = Fixture.AddWallet("GR1601101250000000099999999", 1000m);
+            int merchant = Fixture.AddMerchant("EOBD", "GR1601101250000000099999999", 1, 2m, isWalletSO: true);
+            Fixture.AddTransaction(merchant, 100m);
+
+            Tick();
+
+            Assert.Equal(98.00m, Fixture.Scalar(Fixture.SOExec, "select cramount from transactions where receiverid = @user and trantype = 'SOTOWALLET'", "@user", user));
+            Assert.Equal(1, Fixture.Reconciled(merchant));
+            Assert.Empty(Fixture.Query(Fixture.SOExec, "select id from External_Payments"));
+        }
+
+        [Fact]
+        public void HoldsAWalletStandingOrderThatWouldPassTheWalletsMaximumBalance()
+        {
+            int user = Fixture.AddWallet("GR1601101250000000099999999", 50m);
+            int merchant = Fixture.AddMerchant("EOBD", "GR1601101250000000099999999", 1, 2m, isWalletSO: true);
+            Fixture.AddTransaction(merchant, 100m);
+            int mailsBefore = Fixture.Mails().Count;
+
+            Tick();
+
+            Assert.Empty(Fixture.Query(Fixture.SOExec, "select tranid from transactions where receiverid = @user", "@user", user));
+            Assert.Equal(0, Fixture.Reconciled(merchant));
+            Assert.Contains(Fixture.Mails().Skip(mailsBefore), mail => mail.Contains("Subject: WalletSO MaxBalance Reached"));
+        }
     }
 }

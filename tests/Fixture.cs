@@ -96,14 +96,24 @@ namespace elriDor.Tests
 
         /// <summary>A merchant with one active standing order of the given type; returns its id.</summary>
         public static int AddMerchant(string soType, string iban, int bankId, decimal commission, bool isStaticCommission = false,
-            decimal minAmount = 0, int limitDays = 0, DateTime? lastSODate = null)
+            decimal minAmount = 0, int limitDays = 0, DateTime? lastSODate = null, bool isWalletSO = false)
         {
             int merchantId = (int)Scalar(SOExec, "insert into merchant_master (name, email, commission, isStaticCommission) output inserted.merchantid values (@name, @email, @commission, @static)",
                 "@name", "Merchant " + iban.Substring(iban.Length - 4), "@email", "merchant@localhost", "@commission", commission, "@static", isStaticCommission);
-            Exec(SOExec, "insert into merchant_so (merchantid, bankid, name, iban, sotype, sominamount, sominamount_limitdays, lastsodate) values (@merchant, @bank, @name, @iban, @type, @min, @days, @last)",
+            Exec(SOExec, "insert into merchant_so (merchantid, bankid, name, iban, sotype, sominamount, sominamount_limitdays, lastsodate, iswalletso) values (@merchant, @bank, @name, @iban, @type, @min, @days, @last, @wallet)",
                 "@merchant", merchantId, "@bank", bankId, "@name", "Beneficiary " + merchantId, "@iban", new AESEncDecryption().AesEncryptString(iban, "<IBAN_KEY>"),
-                "@type", soType, "@min", minAmount, "@days", limitDays, "@last", lastSODate.HasValue ? lastSODate.Value.ToString("yyMMddHHmmssfff") : null);
+                "@type", soType, "@min", minAmount, "@days", limitDays, "@last", lastSODate.HasValue ? lastSODate.Value.ToString("yyMMddHHmmssfff") : null,
+                "@wallet", isWalletSO);
             return merchantId;
+        }
+
+        /// <summary>A user's wallet with that IBAN and maximum balance, and no other limits; returns the user's id.</summary>
+        public static int AddWallet(string iban, decimal maxBalance)
+        {
+            int userId = (int)Scalar(SOExec, "insert into user_master (fname, lname, mobileno) output inserted.userid values ('Wallet', 'Owner', '+306900000001')");
+            Exec(SOExec, "insert into wallets (userid, number, type, maxbalanceamount, maxmonthlyamountreceived, maxweeklyamountreceived, maxdailyamountreceived) values (@user, @iban, 'PERSONAL', @max, 0, 0, 0)",
+                "@user", userId, "@iban", new AESEncDecryption().AesEncryptString(iban, "<IBAN_KEY>"), "@max", maxBalance);
+            return userId;
         }
 
         /// <summary>
