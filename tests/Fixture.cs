@@ -80,7 +80,7 @@ namespace elriDor.Tests
 
         /// <summary>
         /// Clears what the jobs read and write, and sets the configuration that every job's chain loads:
-        /// this service ON, long timer delays (a handler re-enables its timer), the bank and SMTP stand-ins.
+        /// this service ON and alone, long timer delays (a handler re-enables its timer), the shipped hours and day.
         /// </summary>
         public static void Reset()
         {
