@@ -32,7 +32,6 @@ public sealed class Settings
     public int authorization_expiry_minutes { get; set; } = 30;
     public int execute_after_seconds { get; set; }
     public decimal charge_amount_our { get; set; }
-    public List<string> failed_beneficiary_ibans { get; set; } = new();
 }
 
 // The payment as the client's PaymentResponse reads it.
@@ -343,7 +342,7 @@ public static class Program
         Db.Payments.TryGetValue(id, out var sp) ? sp : throw new ApiError(404, "404", $"payment {id} not found");
 
     // Moves a payment on by the clock: an unauthorised payment lapses at its expiry; a submitted
-    // one is executed (or fails, for beneficiaries listed in failed_beneficiary_ibans).
+    // one is executed.
     static StoredPayment Advance(StoredPayment sp)
     {
         var p = sp.Payment; var now = DateTime.Now;
@@ -354,17 +353,14 @@ public static class Program
         }
         else if (p.PaymentStatus == PendingExec && sp.SubmittedAt is DateTime at && now >= at.AddSeconds(S.execute_after_seconds))
         {
-            string iban = Norm(p.BeneficiaryDetails?["BeneficiaryIBAN"]?.GetValue<string>());
-            bool fail = S.failed_beneficiary_ibans.Any(f => Norm(f) == iban);
-            p.PaymentStatus = fail ? "FAILED" : "EXECUTED";
-            p.ResponseMessage = fail ? "Payment rejected by the beneficiary bank" : "Payment executed";
-            p.TransactionDetails["ExecutionDateTime"] = fail ? null : now.ToString("yyyy-MM-ddTHH:mm:ss");
+            p.PaymentStatus = "EXECUTED";
+            p.ResponseMessage = "Payment executed";
+            p.TransactionDetails["ExecutionDateTime"] = now.ToString("yyyy-MM-ddTHH:mm:ss");
             AddHistory(p, p.PaymentStatus, p.ResponseMessage); Save();
         }
         return sp;
     }
 
-    static string Norm(string iban) => (iban ?? "").Replace(" ", "").ToUpperInvariant();
 
     static void AddHistory(Payment p, string status, string description) =>
         p.TransactionHistoryList.Add(new JsonObject

@@ -37,24 +37,12 @@ namespace Microsoft.Reporting.WinForms
             Dictionary<string, string> settings = ParseDeviceInfo(deviceInfo);
             string outputFormat;
             settings.TryGetValue("OutputFormat", out outputFormat);
-            switch ((outputFormat ?? "JPEG").Trim().ToUpperInvariant())
+            // Global asks for JPEG pages only.
+            if (!(outputFormat ?? "JPEG").Trim().Equals("JPEG", StringComparison.OrdinalIgnoreCase))
             {
-                case "JPEG":
-                case "JPG":
-                    format = ImageFormat.Jpeg; MimeType = "image/jpeg"; Extension = "jpg";
-                    break;
-                case "PNG":
-                    format = ImageFormat.Png; MimeType = "image/png"; Extension = "png";
-                    break;
-                case "BMP":
-                    format = ImageFormat.Bmp; MimeType = "image/bmp"; Extension = "bmp";
-                    break;
-                case "GIF":
-                    format = ImageFormat.Gif; MimeType = "image/gif"; Extension = "gif";
-                    break;
-                default:
-                    throw new NotSupportedException("The image OutputFormat '" + outputFormat + "' is not supported; use JPEG, PNG, BMP or GIF.");
+                throw new NotSupportedException("The image OutputFormat '" + outputFormat + "' is not supported; use JPEG.");
             }
+            format = ImageFormat.Jpeg; MimeType = "image/jpeg"; Extension = "jpg";
 
             dpiX = Number(settings, "DpiX") ?? 96f;
             dpiY = Number(settings, "DpiY") ?? dpiX;
