@@ -902,13 +902,13 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
 
                 if (inserted != 1)
                 {
-                    while (logTextFile(eventName, eventType, description, date)) ;
+                    logTextFile(eventName, eventType, description, date);
                 }
             }
             catch (Exception e)
             {
                 logTextFile("ERROR", "Exception in LogService Function", e.Message, DateTime.Now);
-                while(logTextFile(eventName, eventType, description, date)) ;
+                logTextFile(eventName, eventType, description, date);
             }
             finally
             {

@@ -1,6 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace elriDor.Tests
@@ -40,6 +43,37 @@ namespace elriDor.Tests
             Assert.Equal(new[] { "EOBDTicks = 0", "RTTicks = 0", "RecTicks = 0", "EOWTicks = 0", "ScheduledTicks = 0" },
                 lines.Where(l => (string)l["eventName"] == "STOP").Select(l => (string)l["description"]));
             Assert.All(lines, l => Assert.Equal("elriDor", l["srv_Name"]));
+        }
+
+        [Fact]
+        public void LogGivesUpWhenNeitherTheLogDatabaseNorTheLogFileCanBeWritten()
+        {
+            var global = Global.getInstance("");
+            string logs = global.LogConString;
+            // A file where the folder of the log files would be.
+            string logFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SOExec_Logs");
+            if (Directory.Exists(logFolder))
+            {
+                Directory.Delete(logFolder, true);
+            }
+            File.WriteAllText(logFolder, "");
+            try
+            {
+                // The SOExec database, which has no log table.
+                global.LogConString = global.conString;
+                var log = Task.Run(() => global.Log("TEST", "WARNING", "nowhere to write", DateTime.Now));
+                // Counted sleeps, not Wait(timeout): the clock that libfaketime moves also moves Wait's.
+                for (int tenths = 0; tenths < 600 && !log.IsCompleted; tenths++)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.True(log.IsCompleted);
+            }
+            finally
+            {
+                global.LogConString = logs;
+                File.Delete(logFolder);
+            }
         }
     }
 }
