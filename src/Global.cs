@@ -3585,7 +3585,7 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
                         }
                     }
 
-                    else if ((wallet.MaxWeeklyAmountReceived != 0) && (transactions[i].TimeStampTreated > DateTime.Now.AddDays(-7)))
+                    if ((wallet.MaxWeeklyAmountReceived != 0) && (transactions[i].TimeStampTreated > DateTime.Now.AddDays(-7)))
                     {
                         //Weekly
                         if (totalAmount > wallet.MaxWeeklyAmountReceived)
@@ -3594,7 +3594,7 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
                             break;
                         }
                     }
-                    else if ((wallet.MaxDailyAmountReceived != 0) && (transactions[i].TimeStampTreated > DateTime.Now.AddDays(-1)))
+                    if ((wallet.MaxDailyAmountReceived != 0) && (transactions[i].TimeStampTreated > DateTime.Now.AddDays(-1)))
                     {
                         //Daily
                         if (totalAmount > wallet.MaxDailyAmountReceived)

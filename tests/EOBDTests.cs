@@ -90,5 +90,23 @@ namespace elriDor.Tests
             Assert.Equal(0, Fixture.Reconciled(merchant));
             Assert.Contains(Fixture.Mails().Skip(mailsBefore), mail => mail.Contains("Subject: WalletSO MaxBalance Reached"));
         }
+
+        [Fact]
+        public void HoldsAWalletStandingOrderThatWouldPassTheWalletsWeeklyLimitWithinItsMonthlyOne()
+        {
+            int user = Fixture.AddWallet("GR1601101250000000099999999", 1000m);
+            Fixture.Exec(Fixture.SOExec, "update wallets set maxmonthlyamountreceived = 1000, maxweeklyamountreceived = 100 where userid = @user", "@user", user);
+            // 50 received two days ago: with the 98.00 of the standing order, 148 this week.
+            Fixture.Exec(Fixture.SOExec, "insert into transactions (trantype, receiverid, amount, cramount, timestamptreated) values ('P2P', @user, 50, 50, @at)",
+                "@user", user, "@at", Monday18.AddDays(-2).ToString("yyMMddHHmmssfff"));
+            int merchant = Fixture.AddMerchant("EOBD", "GR1601101250000000099999999", 1, 2m, isWalletSO: true);
+            Fixture.AddTransaction(merchant, 100m);
+
+            Tick();
+
+            Assert.Equal(0, Fixture.Reconciled(merchant));
+            Assert.Equal(1, Convert.ToInt32(Fixture.Scalar(Fixture.SOExec, "select count(*) from transactions where receiverid = @user", "@user", user)));
+            Assert.Equal("UserID " + merchant + " reached weekly limit", Fixture.Scalar(Fixture.Logs, "select body from modules_notifications"));
+        }
     }
 }
