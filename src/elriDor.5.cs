@@ -260,6 +260,8 @@ namespace elriDor
                                                                                                 SOPaymentDetails = Global.getInstance().getSOPaymentDetails(getPaymentId)
                                                                                             };
                                                                                             string reporting = "";
+                                                                                            try
+                                                                                            {
                                                                                             // With no payment details there is nothing to
                                                                                             // report, and the order is flagged to the developer
                                                                                             // as unreported.
@@ -309,8 +311,8 @@ namespace elriDor
                                                                                                             // The merchant id always comes from the first detail
                                                                                                             // row, which assumes every row in this report
                                                                                                             // belongs to one merchant. int.Parse throws on a
-                                                                                                            // non-numeric id, and the outer try then ends the
-                                                                                                            // whole tick.
+                                                                                                            // non-numeric id, and the report is then flagged to
+                                                                                                            // the developer.
                                                                                                             row.Branch = Global.getInstance().getMerchantBranchByBranchCode(int.Parse(t.SOPaymentDetails[0].MerchantID), branchCode);
                                                                                                         }
                                                                                                     }
@@ -475,6 +477,13 @@ namespace elriDor
                                                                                             else
                                                                                             {
                                                                                                 reporting = "Couldnt get SOPAymentDetails";
+                                                                                            }
+                                                                                            }
+                                                                                            catch (Exception reportException)
+                                                                                            {
+                                                                                                // The order is already reconciled, so a report that cannot be
+                                                                                                // built is reported to the developer below, like one not sent.
+                                                                                                reporting = "Couldnt build report : " + reportException.Message;
                                                                                             }
 
                                                                                             // Only a report that was actually emailed counts as

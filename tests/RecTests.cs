@@ -40,6 +40,15 @@ namespace elriDor.Tests
             return tranSimId;
         }
 
+        /// <summary>A merchant whose report shows the branch kept under "shop" in each transaction's AdditionalInfo.</summary>
+        private static int MerchantWithItsBranchInTheReport()
+        {
+            int merchant = Fixture.AddMerchant("RT", "GR1601101250000000012345671", 1, 2m);
+            Fixture.Exec(Fixture.SOExec, "insert into merchant_customizations (merchantid, objectformat, soreportcustomizations) values (@merchant, 'JSON', @custom)",
+                "@merchant", merchant, "@custom", "{\"Branch\":\"shop\"}");
+            return merchant;
+        }
+
         private static bool Executed(int merchant)
         {
             return (bool)Fixture.Scalar(Fixture.SOExec, "select isexecuted from so_history where merchantid = @merchant", "@merchant", merchant);
@@ -48,9 +57,7 @@ namespace elriDor.Tests
         [Fact]
         public void ReconcilesAnExecutedPaymentAndMailsItsReports()
         {
-            int merchant = Fixture.AddMerchant("RT", "GR1601101250000000012345671", 1, 2m);
-            Fixture.Exec(Fixture.SOExec, "insert into merchant_customizations (merchantid, objectformat, soreportcustomizations) values (@merchant, 'JSON', @custom)",
-                "@merchant", merchant, "@custom", "{\"Branch\":\"shop\"}");
+            int merchant = MerchantWithItsBranchInTheReport();
             long tranSimId = PaidStandingOrder(merchant);
             int mailsBefore = Fixture.Mails().Count;
             string reports = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SOReports", "2026", "12", "14");
@@ -74,6 +81,21 @@ namespace elriDor.Tests
             string xls = Encoding.GetEncoding("ISO-8859-1").GetString(File.ReadAllBytes(Path.ChangeExtension(pdf, ".xls")));
             Assert.Contains(tranSimId.ToString(), xls);
             Assert.Contains("Syntagma", xls);
+        }
+
+        [Fact]
+        public void TellsTheDeveloperWhenTheReportOfAReconciledOrderCannotBeBuilt()
+        {
+            int merchant = MerchantWithItsBranchInTheReport();
+            long tranSimId = PaidStandingOrder(merchant);
+            // AdditionalInfo that is not JSON: the branch cannot be read from it.
+            Fixture.Exec(Fixture.SOExec, "update transactions set additionalinfo = 'shop Syntagma' where transimid = @id", "@id", tranSimId);
+            int mailsBefore = Fixture.Mails().Count;
+
+            Tick();
+
+            Assert.True(Executed(merchant));
+            Assert.Contains("Subject: SOReport not sent", Fixture.Mails().Skip(mailsBefore).Single());
         }
 
         [Fact]
