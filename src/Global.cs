@@ -2970,7 +2970,7 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
 
                 newWord = newWord.Replace("Α", "A");
                 newWord = newWord.Replace("Β", "V");
-                newWord = newWord.Replace("Φ", "G");
+                newWord = newWord.Replace("Γ", "G");
                 newWord = newWord.Replace("Δ", "D");
                 newWord = newWord.Replace("Ε", "E");
                 newWord = newWord.Replace("Ζ", "Z");
@@ -4615,6 +4615,7 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
 
                     client.EnableSsl = true;
                     client.Send(mail);
+                    mail.Dispose();
                     returnValue = true;
                 }
                 else
