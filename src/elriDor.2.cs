@@ -194,7 +194,7 @@ namespace elriDor
                                                             var groupedRecords =
                                                                   records.AsEnumerable().GroupBy(
                                                                   pr => new { pr.BeneficiaryAccount, pr.BeneficiaryBank, pr.BeneficiaryName, pr.ChargingOption, pr.Currency, pr.Country, pr.DebitAccountNumber, pr.PurposeOfPaymentCode, pr.ExecutionDateOfPayment, pr.MerchantID, pr.SOID, pr.LastSOExecutionDate, pr.SOMinAmount_LimitDays, pr.isStaticCommission })
-                                                                  .Select(pr => new SOPaymentRecord()
+                                                                  .Select((pr, groupIndex) => new SOPaymentRecord()
                                                                   {
                                                                       SOID = pr.First().SOID,
                                                                       MerchantID = pr.First().MerchantID,
@@ -210,7 +210,7 @@ namespace elriDor
                                                                       isStaticCommission = pr.First().isStaticCommission,
                                                                       Amount = pr.Sum(p => (decimal.Parse(p.Amount) - p.Tips)).ToString(),
                                                                       Tips = pr.Sum(p => p.Tips),
-                                                                      TransactionUniqueNumber = pr.First().MerchantID + DateTime.Now.ToString("HHmmssfff"),
+                                                                      TransactionUniqueNumber = pr.First().MerchantID + DateTime.Now.ToString("HHmmssfff") + groupIndex,
                                                                       BankBIC = pr.First().BankBIC,
                                                                       BankName = pr.First().BankName,
                                                                       ReceiverPhone = pr.First().ReceiverPhone,
@@ -284,7 +284,7 @@ namespace elriDor
                                                                                 // is called. FindAll runs it at once, so it sees the
                                                                                 // current i. The beneficiary comparison ignores case
                                                                                 // and surrounding spaces, unlike the grouping key.
-                                                                                Predicate<SOPaymentRecord> predicate = p => p.MerchantID == groupedRecords[i].MerchantID && p.SOID == groupedRecords[i].SOID && p.BeneficiaryAccount.ToLower().Trim().Equals(groupedRecords[i].BeneficiaryAccount.ToLower().Trim());
+                                                                                Predicate<SOPaymentRecord> predicate = p => p.MerchantID == groupedRecords[i].MerchantID && p.SOID == groupedRecords[i].SOID && p.BeneficiaryAccount.ToLower().Trim().Equals(groupedRecords[i].BeneficiaryAccount.ToLower().Trim()) && p.ExecutionDateOfPayment == groupedRecords[i].ExecutionDateOfPayment;
                                                                                 List<SOPaymentRecord> merchantSOTrans = records.FindAll(predicate);
                                                                                 string strTransactions = "";
                                                                                 foreach (SOPaymentRecord SOTran in merchantSOTrans)

@@ -247,7 +247,7 @@ namespace elriDor
                                                                                                                                           ,pr.LastSOExecutionDate
                                                                                                                                           ,pr.SOMinAmount_LimitDays
                                                                                                                                           ,pr.isStaticCommission
-                                                            }).Select(pr => new SOPaymentRecord
+                                                            }).Select((pr, groupIndex) => new SOPaymentRecord
                                                             {
                                                                 SOID = pr.First().SOID
                                                                 , MerchantID = pr.First().MerchantID
@@ -263,7 +263,7 @@ namespace elriDor
                                                                 , isStaticCommission = pr.First().isStaticCommission
                                                                 , Amount = pr.Sum(p => decimal.Parse(p.Amount) - p.Tips).ToString()
                                                                 , Tips = pr.Sum(p => p.Tips)
-                                                                , TransactionUniqueNumber = pr.First().MerchantID + DateTime.Now.ToString("HHmmssfff")
+                                                                , TransactionUniqueNumber = pr.First().MerchantID + DateTime.Now.ToString("HHmmssfff") + groupIndex
                                                                 , BankBIC = pr.First().BankBIC
                                                                 , BankName = pr.First().BankName
                                                                 , ReceiverPhone = pr.First().ReceiverPhone
@@ -328,12 +328,13 @@ namespace elriDor
                                                                             //Filtering the transactions for this grouped records
                                                                             Predicate<SOPaymentRecord> predicate = p => p.MerchantID == groupedRecords[i].MerchantID
                                                                                                                          && p.SOID == groupedRecords[i].SOID
-                                                                                                                         && p.BeneficiaryAccount.ToLower().Trim().Equals(groupedRecords[i].BeneficiaryAccount.ToLower().Trim());
+                                                                                                                         && p.BeneficiaryAccount.ToLower().Trim().Equals(groupedRecords[i].BeneficiaryAccount.ToLower().Trim())
+                                                                                                                         && p.ExecutionDateOfPayment == groupedRecords[i].ExecutionDateOfPayment;
 
                                                                             // Links the group back to its raw transactions by
-                                                                            // merchant, SO and beneficiary IBAN. The IBAN match
-                                                                            // ignores case and surrounding spaces. These ids are
-                                                                            // what gets marked reconciled.
+                                                                            // merchant, SO, beneficiary IBAN and execution date.
+                                                                            // The IBAN match ignores case and surrounding spaces.
+                                                                            // These ids are what gets marked reconciled.
                                                                             List<SOPaymentRecord> MapToTransactions = aidsPaymentRecords.FindAll(predicate);
                                                                             string mapToTransactionsIds = "";
                                                                             foreach (SOPaymentRecord record in MapToTransactions)

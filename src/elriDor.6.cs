@@ -300,6 +300,9 @@ namespace elriDor
                                                             // beneficiary. Amount is the net of tips, and Tips
                                                             // is carried separately so it can be added back to
                                                             // the paid total.
+                                                            // The group's index keeps apart the unique numbers of
+                                                            // groups built in the same millisecond.
+                                                            int groupIndex = 0;
                                                             List<SOPaymentRecord> groupedRecords = (from pr in dbMerchantPaymentRecorsToExec
                                                                                                     group pr by new
                                                                                                     {
@@ -334,7 +337,7 @@ namespace elriDor
                                                                                                         isStaticCommission = (g.First()).isStaticCommission,
                                                                                                         Amount = (g.Sum(p => decimal.Parse(p.Amount) - p.Tips)).ToString(),
                                                                                                         Tips = (g.Sum(p => p.Tips)),
-                                                                                                        TransactionUniqueNumber = (g.First()).MerchantID + DateTime.Now.ToString("HHmmssfff"),
+                                                                                                        TransactionUniqueNumber = (g.First()).MerchantID + DateTime.Now.ToString("HHmmssfff") + groupIndex++,
                                                                                                         BankBIC = (g.First()).BankBIC,
                                                                                                         BankName = (g.First()).BankName,
                                                                                                         ReceiverPhone = (g.First()).ReceiverPhone,
@@ -402,12 +405,12 @@ namespace elriDor
                                                                             // current i.
                                                                             Predicate<SOPaymentRecord> predicate = delegate (SOPaymentRecord p)
                                                                             {
-                                                                                return p.MerchantID == groupedRecords[i].MerchantID && p.SOID == groupedRecords[i].SOID && (p.BeneficiaryAccount.ToLower().Trim().Equals(groupedRecords[i].BeneficiaryAccount.ToLower().Trim()));
+                                                                                return p.MerchantID == groupedRecords[i].MerchantID && p.SOID == groupedRecords[i].SOID && (p.BeneficiaryAccount.ToLower().Trim().Equals(groupedRecords[i].BeneficiaryAccount.ToLower().Trim())) && p.ExecutionDateOfPayment == groupedRecords[i].ExecutionDateOfPayment;
                                                                             };
                                                                             // The transaction numbers are matched against the
                                                                             // pre-aggregation copy, so they point to the
-                                                                            // original rows. The match is on merchant, SO and a
-                                                                            // trimmed, case-insensitive IBAN.
+                                                                            // original rows. The match is on merchant, SO, a
+                                                                            // trimmed, case-insensitive IBAN and the execution date.
                                                                             List<SOPaymentRecord> uniqueRecords = allRealEntries.FindAll(predicate);
 
                                                                             string uniqueTransIDs = "";
