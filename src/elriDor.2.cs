@@ -250,8 +250,8 @@ namespace elriDor
                                                                     // isSOError stays true only if every group was
                                                                     // transferred and saved. Any skipped, pending or
                                                                     // failed group sets it to false and switches to the
-                                                                    // counted report.
-                                                                    bool isSOError = true;
+                                                                    // counted report, and so does having no group at all.
+                                                                    bool isSOError = totalNbrOfRecords != 0;
                                                                     // to ignore when transaction between ixririo - ixririo account  : astro account condition only
                                                                     int pendingTransfer = 0;
                                                                     int executedSO = 0;
@@ -260,6 +260,12 @@ namespace elriDor
                                                                     // Send per merchant//SO group.
                                                                     for (i = 0; i < groupedRecords.Count; i++)
                                                                     {
+                                                                        standingOrder = null;
+                                                                        paymentError = false;
+                                                                        logMesg = "";
+                                                                        logMesgNull = "";
+                                                                        try
+                                                                        {
                                                                         // Only the last 10 characters of the decrypted
                                                                         // system account and the beneficiary account are
                                                                         // compared. A match means the payout would go to the
@@ -276,10 +282,6 @@ namespace elriDor
                                                                             // a later tick.
                                                                             if (groupedRecords[i].BankName.ToUpper().Contains("ASTRO") || (!groupedRecords[i].BankName.ToUpper().Contains("ASTRO") && DateTime.Now.Hour <= int.Parse(Global.getInstance("EOW").ExtTrsfTime) && Global.getInstance("EOW").IsBusinessDay(DateTime.Now)))
                                                                             {
-                                                                                standingOrder = null;
-                                                                                paymentError = false;
-                                                                                logMesg = "";
-                                                                                logMesgNull = "";
                                                                                 // The predicate reads groupedRecords[i] each time it
                                                                                 // is called. FindAll runs it at once, so it sees the
                                                                                 // current i. The beneficiary comparison ignores case
@@ -323,29 +325,30 @@ namespace elriDor
 
                                                                                     //save so & updateTransactionReconciliationStatus for the current sogroup
                                                                                     string addStandingOrderMsg = Global.getInstance("EOW").pushStandingOrder(standingOrder);
+                                                                                    // Passing 1 marks every transaction in the comma
+                                                                                    // list as reconciled, so these transactions should
+                                                                                    // not be picked up again by
+                                                                                    // getMerchantPaymentsHistory. The payment has gone
+                                                                                    // out, so this runs whether or not the SO was saved.
+                                                                                    string updateCountMsg = Global.getInstance("EOW").updateTransactionReconciliationStatus(strTransactions.TrimEnd(new Char[] { ',' }), 1);
+                                                                                    if (string.IsNullOrEmpty(updateCountMsg) || updateCountMsg.Trim().ToLower().Equals("false") || updateCountMsg.Trim().ToLower().Equals("error"))
+                                                                                    {
+                                                                                        Global.getInstance("EOW").Log("EOWPROCESS", "WARNING", "Failed to update isReconciled  for transaction transimids : " + strTransactions.TrimEnd(new Char[] { ',' }) + ". Check Why Could not update", DateTime.Now);
+                                                                                    }
 
                                                                                     if (addStandingOrderMsg.Trim().ToLower().Equals("true"))
                                                                                     {
                                                                                         executedSO++;
-                                                                                        // The last-SO date and reconciliation updates run
-                                                                                        // only after a successful save. A failure in either
-                                                                                        // is only logged as a warning and does not change
-                                                                                        // executedSO.
+                                                                                        // The last-SO date update runs only after a
+                                                                                        // successful save. A failure in it or in the
+                                                                                        // reconciliation update is only logged as a warning
+                                                                                        // and does not change executedSO.
                                                                                         string lastSODateUpdateMsg = Global.getInstance("EOW").updateMerchantLastSODate(standingOrder.MerchantID);
                                                                                         if (string.IsNullOrEmpty(lastSODateUpdateMsg) || lastSODateUpdateMsg.Trim().ToLower().Equals("false") || lastSODateUpdateMsg.Trim().ToLower().Equals("error"))
                                                                                         {
                                                                                             Global.getInstance("EOW").Log("EOWPROCESS", "WARNING", "Failed to update lastSODate  for merchant id : " + standingOrder.MerchantID + ". Check Why Could not update", DateTime.Now);
                                                                                         }
 
-                                                                                        // Passing 1 marks every transaction in the comma
-                                                                                        // list as reconciled, so these transactions should
-                                                                                        // not be picked up again by
-                                                                                        // getMerchantPaymentsHistory.
-                                                                                        string updateCountMsg = Global.getInstance("EOW").updateTransactionReconciliationStatus(strTransactions.TrimEnd(new Char[] { ',' }), 1);
-                                                                                        if (string.IsNullOrEmpty(updateCountMsg) || updateCountMsg.Trim().ToLower().Equals("false") || updateCountMsg.Trim().ToLower().Equals("error"))
-                                                                                        {
-                                                                                            Global.getInstance("EOW").Log("EOWPROCESS", "WARNING", "Failed to update isReconciled  for transaction transimids : " + strTransactions.TrimEnd(new Char[] { ',' }) + ". Check Why Could not update", DateTime.Now);
-                                                                                        }
                                                                                         logMesg += "SO generated and pushed to SO History. isReconciled :  " + updateCountMsg + " , lastSOUpdated : " + lastSODateUpdateMsg;
                                                                                     }
                                                                                     else
@@ -380,12 +383,17 @@ namespace elriDor
                                                                         {
                                                                             isSOError = false;
                                                                             hasError = false;
-                                                                            Global.getInstance("false").Log("EOWPROCESS", "ERROR", "WALLET IBAN AND NOT REGISTERED AS EOBD SO", DateTime.Now);
+                                                                            Global.getInstance("EOW").Log("EOWPROCESS", "ERROR", "WALLET IBAN AND NOT REGISTERED AS EOBD SO", DateTime.Now);
                                                                         } // end of transfer between same wallet condition
-                                                                        // paymentError is reset only on the transfer path.
-                                                                        // In the pending and same-account branches it keeps
-                                                                        // the value from the previous group, so that group's
-                                                                        // error is logged and notified again.
+                                                                        }
+                                                                        catch (Exception groupException)
+                                                                        {
+                                                                            // A group that cannot be handled is reported like a
+                                                                            // failed one, and the next group is still attempted.
+                                                                            isSOError = false;
+                                                                            paymentError = true;
+                                                                            logMesgNull = "MerchantID " + groupedRecords[i].MerchantID + " : " + groupException.Message;
+                                                                        }
                                                                         if (paymentError)
                                                                         {
                                                                             Global.getInstance("EOW").Log("EOWPROCESS", "ERROR", logMesgNull, DateTime.Now);
@@ -414,8 +422,8 @@ namespace elriDor
                                                                         }
                                                                     }
                                                                     // The plain "executed" mail is sent only when every
-                                                                    // group succeeded, including the case where no group
-                                                                    // passed the minimum-amount filter.
+                                                                    // group succeeded and at least one group passed the
+                                                                    // minimum-amount filter.
                                                                     if (isSOError)
                                                                     {
                                                                         Global.getInstance("EOW").SendNewMailReport(Global.getInstance("EOW").emailsToAlert, "EOW SO Execution", "EOW SO executed", "", "");

@@ -295,7 +295,9 @@ namespace elriDor
 
                                                                     int i = 0;
 
-                                                                    bool generalResult = true;
+                                                                    // No group left after the minimum filter means nothing
+                                                                    // was executed, so the "executed" mail is not sent.
+                                                                    bool generalResult = nbrGroupedRecords != 0;
 
                                                                     int SOSuccessCount = 0;
                                                                     int PendingExternalTransferCount = 0;
@@ -304,6 +306,14 @@ namespace elriDor
 
                                                                     for (i = 0; i < groupedRecords.Count; i++)
                                                                     {
+                                                                        // Reset per group so a previous group's result or
+                                                                        // message is not reported again.
+                                                                        standingOrder = null;
+                                                                        addSOResult = false;
+                                                                        addSOErrMessage = "";
+                                                                        addSOSuccessMessage = "";
+                                                                        try
+                                                                        {
                                                                         // Astro beneficiaries are paid at any hour. Other
                                                                         // banks are paid only on a business day up to and
                                                                         // including the ExtTrsfTime hour. The single &
@@ -317,12 +327,6 @@ namespace elriDor
                                                                                                             
                                                                         if (isBankAstro || isNonBankAstroValidTransferTime)
                                                                         {
-                                                                            // Reset per group so a previous group's result or
-                                                                            // message is not reported again.
-                                                                            standingOrder = null;
-                                                                            addSOResult = false;
-                                                                            addSOErrMessage = "";
-                                                                            addSOSuccessMessage = "";
 
 
                                                                             //Filtering the transactions for this grouped records
@@ -438,8 +442,8 @@ namespace elriDor
                                                                                 // A match means the IBAN belongs to the system
                                                                                 // account but was not flagged as a wallet SO, so no
                                                                                 // transfer is made. Either string shorter than 10
-                                                                                // characters makes Substring throw, which ends the
-                                                                                // whole run in the catch block.
+                                                                                // characters makes Substring throw, and the group is
+                                                                                // then reported as failed.
                                                                                 if (!ixriRioAccountNo.Substring(ixriRioAccountNo.Length - 10).Equals(groupedRecords[i].BeneficiaryAccount.Substring(groupedRecords[i].BeneficiaryAccount.Length - 10)))
                                                                                 {
 
@@ -488,6 +492,14 @@ namespace elriDor
 
                                                                                     pushSOResult = Global.getInstance("true").pushStandingOrder(standingOrder);
 
+                                                                                    updateTransactionReconciliationStatusResult = Global.getInstance("true").updateTransactionReconciliationStatus(mapToTransactionsIds.TrimEnd(','), 1);
+                                                                                    // The transfer has already gone out, so the mapped
+                                                                                    // transactions are marked reconciled whether or not
+                                                                                    // the SO was pushed. A failure is only logged.
+                                                                                    if (string.IsNullOrEmpty(updateTransactionReconciliationStatusResult) || updateTransactionReconciliationStatusResult.Trim().ToLower().Equals("false") || updateTransactionReconciliationStatusResult.Trim().ToLower().Equals("error"))
+                                                                                    { //just log, dont change isAdded because the transfer was sucessfull, the last call is just a notification
+                                                                                        Global.getInstance("true").Log("EOBDPROCESS", "WARNING", "Failed to update isReconciled  for transaction transimids : " + mapToTransactionsIds.TrimEnd(',') + ". Check Why Could not update", DateTime.Now);
+                                                                                    }
 
                                                                                     if (pushSOResult.Trim().ToLower().Equals("true"))
                                                                                     {
@@ -498,16 +510,6 @@ namespace elriDor
                                                                                         if (string.IsNullOrEmpty(updateMerchantLastSODateResult) || updateMerchantLastSODateResult.Trim().ToLower().Equals("false") || updateMerchantLastSODateResult.Trim().ToLower().Equals("error"))
                                                                                         { //just log, dont change isAdded because the transfer was sucessfull, the last call is just a notification
                                                                                             Global.getInstance("true").Log("EOBDPROCESS", "WARNING", "Failed to update lastSODate  for merchant id : " + standingOrder.MerchantID + ". Check Why Could not update", DateTime.Now);
-                                                                                        }
-
-
-                                                                                        updateTransactionReconciliationStatusResult = Global.getInstance("true").updateTransactionReconciliationStatus(mapToTransactionsIds.TrimEnd(','), 1);
-                                                                                        // Same as above: the reconciliation flag on the
-                                                                                        // mapped transactions is best-effort after a
-                                                                                        // completed transfer.
-                                                                                        if (string.IsNullOrEmpty(updateTransactionReconciliationStatusResult) || updateTransactionReconciliationStatusResult.Trim().ToLower().Equals("false") || updateTransactionReconciliationStatusResult.Trim().ToLower().Equals("error"))
-                                                                                        { //just log, dont change isAdded because the transfer was sucessfull, the last call is just a notification
-                                                                                            Global.getInstance("true").Log("EOBDPROCESS", "WARNING", "Failed to update isReconciled  for transaction transimids : " + mapToTransactionsIds.TrimEnd(',') + ". Check Why Could not update", DateTime.Now);
                                                                                         }
 
 
@@ -557,6 +559,15 @@ namespace elriDor
                                                                             Global.getInstance("true").Log("EOBDPROCESS", "WARNING", "Inter Bank Transfer - Waiting for hour  : " + Global.getInstance("true").ExtTrsfTime + " and/or weekdays", DateTime.Now);
                                                                             PendingExternalTransferCount += 1;
                                                                         }
+                                                                        }
+                                                                        catch (Exception groupException)
+                                                                        {
+                                                                            // A group that cannot be handled is reported like a
+                                                                            // failed one, and the next group is still attempted.
+                                                                            generalResult = false;
+                                                                            addSOResult = true;
+                                                                            addSOErrMessage = "MerchantID " + groupedRecords[i].MerchantID + " : " + groupException.Message;
+                                                                        }
 
 
 
@@ -594,7 +605,7 @@ namespace elriDor
                                                                     }
 
                                                                     // The plain "executed" mail goes out only when every
-                                                                    // group succeeded, including when no group passed
+                                                                    // group succeeded and at least one group passed
                                                                     // the minimum filter. A mixed result is mailed only
                                                                     // if at least one group succeeded. Otherwise the
                                                                     // counts are only logged.

@@ -226,7 +226,9 @@ namespace elriDor
                                                             StandingOrder merchantSO = null;
                                                             bool notifyLog = false;
                                                             string errMSG = "", successMsg = "";
-                                                            bool eodbProcessed = true;
+                                                            // No record left after the filter means nothing was
+                                                            // executed, so the "executed" mail is not sent.
+                                                            bool eodbProcessed = countAll != 0;
                                                             int countAPIFailed = 0;
                                                             int countDBFailed = 0;
                                                             int countExecuted = 0;
@@ -237,6 +239,13 @@ namespace elriDor
                                                             // remaining records are still attempted.
                                                             for (int j = 0; j < SORTTransactionsPRList.Count; j++)
                                                             {
+                                                                // The per-record messages are cleared so an earlier
+                                                                // record's text is not reported for this one.
+                                                                notifyLog = false;
+                                                                errMSG = "";
+                                                                successMsg = "";
+                                                                try
+                                                                {
                                                                 // The account number is stored encrypted and is
                                                                 // decrypted on every pass. Only its last 10
                                                                 // characters are compared below.
@@ -266,11 +275,6 @@ namespace elriDor
                                                                         // as the notification body.
                                                                         if (resultProcess.Contains("Payment Initiation And Submission Completed"))
                                                                         {
-                                                                            // The per-record messages are cleared so an earlier
-                                                                            // record's text is not reported for this one.
-                                                                            notifyLog = false;
-                                                                            errMSG = "";
-                                                                            successMsg = "";
                                                                             merchantSO = new StandingOrder();
                                                                             merchantSO.IBAN = SORTTransactionsPRList[j].BeneficiaryAccount;
                                                                             merchantSO.MapToTrans = SORTTransactionsPRList[j].TransactionUniqueNumber;
@@ -307,25 +311,27 @@ namespace elriDor
                                                                             // failure, even though the payment was already
                                                                             // submitted.
                                                                             string resultPushMerchantSO = Global.getInstance("false").pushStandingOrder(merchantSO);
+                                                                            // A status of 1 marks the transaction as reconciled. The
+                                                                            // payment has gone out, so this runs whether or not the
+                                                                            // standing order was recorded.
+                                                                            string resMarkTransactionAsReconciled = Global.getInstance("false").updateTransactionReconciliationStatus(SORTTransactionsPRList[j].TransactionUniqueNumber, 1);
+                                                                            if (string.IsNullOrEmpty(resMarkTransactionAsReconciled) || resMarkTransactionAsReconciled.Trim().ToLower().Equals("false")
+                                                                                || resMarkTransactionAsReconciled.Trim().ToLower().Equals("error"))
+                                                                            {
+                                                                                Global.getInstance("false").Log("RTPROCESS", "WARNING", "Failed to update isReconciled  for transaction transimid : " + SORTTransactionsPRList[j].TransactionUniqueNumber + ". Check Why Could not update", DateTime.Now);
+                                                                            }
                                                                             if (resultPushMerchantSO.Trim().ToLower().Equals("true"))
                                                                             {
                                                                                 countExecuted++;
-                                                                                // These two updates run only after the standing
-                                                                                // order has been recorded. If they fail, a warning
-                                                                                // is logged but the record still counts as executed.
+                                                                                // The last-SO date update runs only after the standing
+                                                                                // order has been recorded. If it or the reconciliation
+                                                                                // update fails, a warning is logged but the record
+                                                                                // still counts as executed.
                                                                                 string resUpdateMerchantLastSODate = Global.getInstance("false").updateMerchantLastSODate(merchantSO.MerchantID);
                                                                                 if (string.IsNullOrEmpty(resUpdateMerchantLastSODate) || resUpdateMerchantLastSODate.Trim().ToLower().Equals("false")
                                                                                     || resUpdateMerchantLastSODate.Trim().ToLower().Equals("error"))
                                                                                 {
                                                                                     Global.getInstance("false").Log("RTPROCESS", "WARNING", "Failed to update lastSODate  for merchant id : " + merchantSO.MerchantID + ". Check Why Could not update", DateTime.Now);
-                                                                                }
-
-                                                                                // A status of 1 marks the transaction as reconciled.
-                                                                                string resMarkTransactionAsReconciled = Global.getInstance("false").updateTransactionReconciliationStatus(SORTTransactionsPRList[j].TransactionUniqueNumber, 1);
-                                                                                if (string.IsNullOrEmpty(resMarkTransactionAsReconciled) || resMarkTransactionAsReconciled.Trim().ToLower().Equals("false")
-                                                                                    || resMarkTransactionAsReconciled.Trim().ToLower().Equals("error"))
-                                                                                {
-                                                                                    Global.getInstance("false").Log("RTPROCESS", "WARNING", "Failed to update isReconciled  for transaction transimid : " + SORTTransactionsPRList[j].TransactionUniqueNumber + ". Check Why Could not update", DateTime.Now);
                                                                                 }
                                                                                 successMsg = "SO  generated and pushed to SO History. isReconciled : " + resMarkTransactionAsReconciled + ", lastSOUpdated : " + resUpdateMerchantLastSODate;
                                                                             }
@@ -364,6 +370,15 @@ namespace elriDor
                                                                     eodbProcessed = false;
                                                                     exitProcess = false;
                                                                     Global.getInstance("false").Log("RTPROCESS", "ERROR", "WALLET IBAN AND NOT REGISTERED AS EOBD SO", DateTime.Now);
+                                                                }
+                                                                }
+                                                                catch (Exception recordException)
+                                                                {
+                                                                    // A record that cannot be handled is reported like a
+                                                                    // failed one, and the next record is still attempted.
+                                                                    eodbProcessed = false;
+                                                                    notifyLog = true;
+                                                                    errMSG = "Transaction " + SORTTransactionsPRList[j].TransactionUniqueNumber + " : " + recordException.Message;
                                                                 }
                                                                 // Failures are logged and also pushed as a
                                                                 // priority-1 back-office notification. If the push

@@ -368,15 +368,15 @@ namespace elriDor
                                                                 // shown flow.
                                                                 if (!hasException)
                                                                 {
-                                                                    // These totals are computed but never read later in
-                                                                    // this method.
+                                                                    // Only the count is read below: with no order left
+                                                                    // after the filter, the run is not reported as executed.
                                                                     decimal totalOfAmounts = groupedRecords.Select(r => decimal.Parse(r.Amount) - r.Commission + r.Tips).Sum();
                                                                     int totalNbrOfRecords = groupedRecords.Count;
                                                                     StandingOrder standingOrder = null;
                                                                     bool hasAnyError = false;
                                                                     string error = "";
                                                                     string success = "";
-                                                                    bool isSuccessful = true;
+                                                                    bool isSuccessful = totalNbrOfRecords != 0;
                                                                     int noProcessedYet_DurationMissing = 0;
                                                                     int for_execWallet_APIFailure = 0;
                                                                     int for_execWallet_DBFailure = 0;
@@ -384,6 +384,12 @@ namespace elriDor
                                                                     for (int i = 0; i < groupedRecords.Count; i++)
                                                                     {
                                                                         #region Logic
+                                                                        standingOrder = null;
+                                                                        hasAnyError = false;
+                                                                        error = "";
+                                                                        success = "";
+                                                                        try
+                                                                        {
                                                                         // A record is a wallet entry when its bank name
                                                                         // contains "ASTRO". A null BankName throws here.
                                                                         bool checkWalletsEntries = ((groupedRecords[i].BankName.ToUpper().Contains("ASTRO")));
@@ -395,10 +401,6 @@ namespace elriDor
                                                                         bool checkBusinessDayEntries = Global.getInstance("Scheduled").IsBusinessDay(DateTime.Now);
                                                                         if (checkWalletsEntries || (checkBankEntries && checkTimeBankEntries && checkBusinessDayEntries))
                                                                         {
-                                                                            standingOrder = null;
-                                                                            hasAnyError = false;
-                                                                            error = "";
-                                                                            success = "";
                                                                             #region GetUniqueRecords
                                                                             // The predicate reads groupedRecords[i] when it is
                                                                             // called. FindAll runs it at once, so it sees the
@@ -474,24 +476,26 @@ namespace elriDor
                                                                                     standingOrder.TotalCommission = groupedRecords[i].Commission;
                                                                                     standingOrder.TotalNbrOfRecords = uniqueRecords != null ? uniqueRecords.Count : 0;
                                                                                     standingOrder.SOUniqueNumber = groupedRecords[i].TransactionUniqueNumber;
-                                                                                    // The last-SO date and reconciliation status are
-                                                                                    // only updated after the order is stored. If they
-                                                                                    // fail, a warning is logged but the order still
+                                                                                    // The last-SO date is only updated after the order
+                                                                                    // is stored. If it or the reconciliation status
+                                                                                    // fails, a warning is logged but the order still
                                                                                     // counts as executed.
                                                                                     isPushed = Global.getInstance("Scheduled").pushStandingOrder(standingOrder);
+                                                                                    // Passing 1 marks every transaction listed in
+                                                                                    // uniqueTransIDs as reconciled in a single call. The
+                                                                                    // payment has gone out, so this runs whether or not
+                                                                                    // the order was stored.
+                                                                                    isReconceilde = Global.getInstance("Scheduled").updateTransactionReconciliationStatus(uniqueTransIDs.TrimEnd(','), 1);
+                                                                                    if (String.IsNullOrEmpty(isReconceilde) || isReconceilde.Trim().ToLower().Equals("false") || isReconceilde.Trim().ToLower().Equals("error"))
+                                                                                    {
+                                                                                        Global.getInstance("Scheduled").Log("ScheduledPROCESS", "WARNING", "Failed to update isReconciled " + " for transaction transimids : " + uniqueTransIDs.TrimEnd(',') + ". Check Why Could not update", DateTime.Now);
+                                                                                    }
                                                                                     if (isPushed.Trim().ToLower().Equals("true"))
                                                                                     {
                                                                                         lastSOUpdated = Global.getInstance("Scheduled").updateMerchantLastSODate(standingOrder.MerchantID);
                                                                                         if (String.IsNullOrEmpty(lastSOUpdated) || lastSOUpdated.Trim().ToLower().Equals("false") || lastSOUpdated.Trim().ToLower().Equals("error"))
                                                                                         {
                                                                                             Global.getInstance("Scheduled").Log("ScheduledPROCESS", "WARNING", "Failed to update lastSODate " + " for merchant id : " + standingOrder.MerchantID + ". Check Why Could not update", DateTime.Now);
-                                                                                        }
-                                                                                        // Passing 1 marks every transaction listed in
-                                                                                        // uniqueTransIDs as reconciled in a single call.
-                                                                                        isReconceilde = Global.getInstance("Scheduled").updateTransactionReconciliationStatus(uniqueTransIDs.TrimEnd(','), 1);
-                                                                                        if (String.IsNullOrEmpty(isReconceilde) || isReconceilde.Trim().ToLower().Equals("false") || isReconceilde.Trim().ToLower().Equals("error"))
-                                                                                        {
-                                                                                            Global.getInstance("Scheduled").Log("ScheduledPROCESS", "WARNING", "Failed to update isReconciled " + " for transaction transimids : " + uniqueTransIDs.TrimEnd(',') + ". Check Why Could not update", DateTime.Now);
                                                                                         }
                                                                                     }
                                                                                 }
@@ -531,6 +535,15 @@ namespace elriDor
                                                                             Global.getInstance("Scheduled").Log("ScheduledPROCESS", "WARNING", "Inter Bank Transfer - Waiting for hour  : " + Global.getInstance("Scheduled").ExtTrsfTime + " and/or weekdays", DateTime.Now);
                                                                             noProcessedYet_DurationMissing++;
                                                                         }
+                                                                        }
+                                                                        catch (Exception groupException)
+                                                                        {
+                                                                            // A group that cannot be handled is reported like a
+                                                                            // failed one, and the next group is still attempted.
+                                                                            isSuccessful = false;
+                                                                            hasAnyError = true;
+                                                                            error = "MerchantID " + groupedRecords[i].MerchantID + " : " + groupException.Message;
+                                                                        }
 
                                                                         // Every failed record sends its own back-office
                                                                         // notification with priority 1, and the outcome of
@@ -564,9 +577,10 @@ namespace elriDor
                                                                         #endregion
                                                                     }
                                                                     // The success mail goes out only if no record failed
-                                                                    // or waited. Otherwise a summary mail is sent when
-                                                                    // at least one order succeeded, and the counts are
-                                                                    // just logged when none did.
+                                                                    // or waited, and at least one was left to pay.
+                                                                    // Otherwise a summary mail is sent when at least one
+                                                                    // order succeeded, and the counts are just logged
+                                                                    // when none did.
                                                                     if (isSuccessful)
                                                                     {
                                                                         Global.getInstance("Scheduled").SendNewMailReport(Global.getInstance("Scheduled").emailsToAlert, "Scheduled SO Executed", "Scheduled SO executed", "", "");
@@ -575,7 +589,7 @@ namespace elriDor
                                                                     {
                                                                         if (for_execWallet_DBFailure > 0)
                                                                         {
-                                                                            Global.getInstance("false").SendNewMailReport(Global.getInstance("Scheduled").emailsToAlert, "Scheduled SO executed", "Scheduled SO results : " + for_execWallet_DBFailure + " executed, "
+                                                                            Global.getInstance("Scheduled").SendNewMailReport(Global.getInstance("Scheduled").emailsToAlert, "Scheduled SO executed", "Scheduled SO results : " + for_execWallet_DBFailure + " executed, "
                                                                             + for_execWallet_APIFailure + " DBFailure, " + for_execInterBank_Executed + " APIFailure, " + noProcessedYet_DurationMissing + " PendingTrsf", "", "");
                                                                         }
                                                                         else

@@ -39,11 +39,13 @@ namespace elriDor.Tests
         {
             int merchant = Fixture.AddMerchant("EOBD", "GR1601101250000000012345671", 1, 2m, minAmount: 500, limitDays: 7, lastSODate: Monday18.AddDays(-1));
             Fixture.AddTransaction(merchant, 100m);
+            int mailsBefore = Fixture.Mails().Count;
 
             Tick();
 
             Assert.Empty(Fixture.Query(Fixture.SOExec, "select id from so_history"));
             Assert.Equal(0, Fixture.Reconciled(merchant));
+            Assert.Equal(mailsBefore, Fixture.Mails().Count);
         }
 
         [Fact]

@@ -64,11 +64,30 @@ namespace elriDor.Tests
         {
             int merchant = Fixture.AddMerchant("RT", "GR1601101250000000012345671", 1, 2m, minAmount: 50, limitDays: 3, lastSODate: Monday20);
             Fixture.AddTransaction(merchant, 40m);
+            int mailsBefore = Fixture.Mails().Count;
 
             Tick();
 
             Assert.Equal(0, Fixture.Reconciled(merchant));
             Assert.Empty(Fixture.Query(Fixture.SOExec, "select id from so_history"));
+            Assert.Equal(mailsBefore, Fixture.Mails().Count);
+        }
+
+        [Fact]
+        public void ReportsARecordWithAShortBeneficiaryAccountAndPaysTheNextOnes()
+        {
+            int shortAccount = Fixture.AddMerchant("RT", "GR16", 1, 2m);
+            long tranSimId = Fixture.AddTransaction(shortAccount, 10m);
+            int merchant = Fixture.AddMerchant("RT", "GR1601101250000000012345671", 1, 2m);
+            Fixture.AddTransaction(merchant, 100m);
+            int mailsBefore = Fixture.Mails().Count;
+
+            Tick();
+
+            Assert.Equal(0, Fixture.Reconciled(shortAccount));
+            Assert.Equal(98.00m, Fixture.PaidAtBank(merchant));
+            Assert.StartsWith("Transaction " + tranSimId + " : ", (string)Fixture.Scalar(Fixture.Logs, "select body from modules_notifications where subject = 'RT SO'"));
+            Assert.Contains("Subject: RT SO executed", Fixture.Mails().Skip(mailsBefore).Single());
         }
     }
 }
