@@ -2,7 +2,7 @@
 // It issues OAuth2 password-grant tokens, checks them, and keeps payments (initiate, submit with
 // OTP, get), answering with their state. Field names come from the callers in src/Global.cs
 // (createAPIToken, callWebService, initiatePayment, pushPaymentToDB, submitPayment,
-// updatePaymentResponse) and src/elriDor.5.cs (GETPayment). Nothing is canned: every answer is
+// updatePaymentResponse) and src/elriDor.Rec.cs (GETPayment). Nothing is canned: every answer is
 // built from what the client sent and what is stored.
 //
 // Usage: dotnet BankApiStandIn.dll [--port 8085] [--settings FILE] [--store FILE]
