@@ -255,7 +255,7 @@ namespace elriDor
                                                                                         // below.
                                                                                         if (reconciliationStatus.ToUpper().Trim().EndsWith("SUCCESS"))
                                                                                         {
-                                                                                            var t = new MyClass
+                                                                                            var soReport = new SOReportDetails
                                                                                             {
                                                                                                 SOPaymentDetails = Global.getInstance().getSOPaymentDetails(getPaymentId)
                                                                                             };
@@ -265,16 +265,15 @@ namespace elriDor
                                                                                             // With no payment details there is nothing to
                                                                                             // report, and the order is flagged to the developer
                                                                                             // as unreported.
-                                                                                            if (t.SOPaymentDetails != null && t.SOPaymentDetails.Count > 0)
+                                                                                            if (soReport.SOPaymentDetails != null && soReport.SOPaymentDetails.Count > 0)
                                                                                             {
                                                                                                 List<CustomizedMerchant> listSOReportCustomization = Global.getInstance().getCustomizedMerchants();
 
-                                                                                                // The predicate is a method on MyClass, so the
+                                                                                                // The predicate is a method on SOReportDetails, so the
                                                                                                 // merchant is chosen using the payment details
-                                                                                                // loaded into t. Find returns the first matching
+                                                                                                // loaded into soReport. Find returns the first matching
                                                                                                 // merchant, or null when none matches.
-                                                                                                Predicate<CustomizedMerchant> merchantPredicate = new Predicate<CustomizedMerchant>(((MyClass)t).FindCustomizedMerchant);
-                                                                                                CustomizedMerchant customizedMerchant = listSOReportCustomization.Find(merchantPredicate);
+                                                                                                CustomizedMerchant customizedMerchant = listSOReportCustomization.Find(soReport.FindCustomizedMerchant);
                                                                                                 // Merchants without customization keep the detail
                                                                                                 // rows exactly as loaded.
                                                                                                 if (customizedMerchant != null && customizedMerchant.SOReportCustomizations != null)
@@ -284,7 +283,7 @@ namespace elriDor
                                                                                                     // branch code lookup is skipped.
                                                                                                     if (customizedMerchant.SOReportCustomizations.Keys.Contains("Branch"))
                                                                                                     {
-                                                                                                        foreach (var row in t.SOPaymentDetails)
+                                                                                                        foreach (var row in soReport.SOPaymentDetails)
                                                                                                         {
                                                                                                             // AdditionalInfo is wrapped as the value of a
                                                                                                             // "fields" property before decoding, so the stored
@@ -303,7 +302,7 @@ namespace elriDor
                                                                                                     }
                                                                                                     else if (customizedMerchant.SOReportCustomizations.Keys.Contains("BranchCode"))
                                                                                                     {
-                                                                                                        foreach (var row in t.SOPaymentDetails)
+                                                                                                        foreach (var row in soReport.SOPaymentDetails)
                                                                                                         {
                                                                                                             var result = Json.Decode("{\"fields\":" + row.AdditionalInfo + "}");
                                                                                                             var key = customizedMerchant.SOReportCustomizations["BranchCode"];
@@ -313,7 +312,7 @@ namespace elriDor
                                                                                                             // belongs to one merchant. int.Parse throws on a
                                                                                                             // non-numeric id, and the report is then flagged to
                                                                                                             // the developer.
-                                                                                                            row.Branch = Global.getInstance().getMerchantBranchByBranchCode(int.Parse(t.SOPaymentDetails[0].MerchantID), branchCode);
+                                                                                                            row.Branch = Global.getInstance().getMerchantBranchByBranchCode(int.Parse(soReport.SOPaymentDetails[0].MerchantID), branchCode);
                                                                                                         }
                                                                                                     }
 
@@ -324,7 +323,7 @@ namespace elriDor
                                                                                                     // whatever values they already had.
                                                                                                     if (customizedMerchant.SOReportCustomizations.Keys.Contains("PAClass"))
                                                                                                     {
-                                                                                                        foreach (var row in t.SOPaymentDetails)
+                                                                                                        foreach (var row in soReport.SOPaymentDetails)
                                                                                                         {
                                                                                                             if (row.type.ToUpper().Equals("WALLETTOUTILITIES"))
                                                                                                             {
@@ -341,7 +340,7 @@ namespace elriDor
                                                                                                     }
                                                                                                     if (customizedMerchant.SOReportCustomizations.Keys.Contains("PAEvent"))
                                                                                                     {
-                                                                                                        foreach (var row in t.SOPaymentDetails)
+                                                                                                        foreach (var row in soReport.SOPaymentDetails)
                                                                                                         {
                                                                                                             if (row.type.ToUpper().Equals("WALLETTOUTILITIES"))
                                                                                                             {
@@ -358,7 +357,7 @@ namespace elriDor
                                                                                                     }
                                                                                                     if (customizedMerchant.SOReportCustomizations.Keys.Contains("PAStudentFLName"))
                                                                                                     {
-                                                                                                        foreach (var row in t.SOPaymentDetails)
+                                                                                                        foreach (var row in soReport.SOPaymentDetails)
                                                                                                         {
                                                                                                             if (row.type.ToUpper().Equals("WALLETTOUTILITIES"))
                                                                                                             {
@@ -378,7 +377,7 @@ namespace elriDor
                                                                                                     // existing Amount unchanged.
                                                                                                     if (customizedMerchant.SOReportCustomizations.Keys.Contains("PAAmount"))
                                                                                                     {
-                                                                                                        foreach (var row in t.SOPaymentDetails)
+                                                                                                        foreach (var row in soReport.SOPaymentDetails)
                                                                                                         {
                                                                                                             if (row.type.ToUpper().Equals("WALLETTOUTILITIES"))
                                                                                                             {
@@ -394,7 +393,7 @@ namespace elriDor
                                                                                                     }
                                                                                                     if (customizedMerchant.SOReportCustomizations.Keys.Contains("PAQuantity"))
                                                                                                     {
-                                                                                                        foreach (var row in t.SOPaymentDetails)
+                                                                                                        foreach (var row in soReport.SOPaymentDetails)
                                                                                                         {
                                                                                                             if (row.type.ToUpper().Equals("WALLETTOUTILITIES"))
                                                                                                             {
@@ -431,7 +430,7 @@ namespace elriDor
                                                                                                 // (any case) or an empty string on failure. Any
                                                                                                 // other value is passed on unchanged as the report
                                                                                                 // content for the email.
-                                                                                                string generateStandingOrderReportRdlc = Global.getInstance().generateRdlcReport(t.SOPaymentDetails);
+                                                                                                string generateStandingOrderReportRdlc = Global.getInstance().generateRdlcReport(soReport.SOPaymentDetails);
 
                                                                                                 if (!String.IsNullOrEmpty(generateStandingOrderReportRdlc) && !generateStandingOrderReportRdlc.ToLower().Equals("error"))
                                                                                                 {
@@ -444,7 +443,7 @@ namespace elriDor
                                                                                                     {
                                                                                                         // The first row's merchant email receives the report
                                                                                                         // for all rows.
-                                                                                                        merchantEmails = t.SOPaymentDetails[0].MerchantEmail;
+                                                                                                        merchantEmails = soReport.SOPaymentDetails[0].MerchantEmail;
                                                                                                     }
                                                                                                     else
                                                                                                     {
@@ -455,7 +454,7 @@ namespace elriDor
                                                                                                     // holding a PDF name and an XLS name, both built
                                                                                                     // from the first row's SOReference. For example,
                                                                                                     // SO123 gives "SO123_Report.pdf,SO123_Report.xls".
-                                                                                                    string standingOrderReportAttachmentNames = t.SOPaymentDetails[0].SOReference + "_Report.pdf," + t.SOPaymentDetails[0].SOReference + "_Report.xls";
+                                                                                                    string standingOrderReportAttachmentNames = soReport.SOPaymentDetails[0].SOReference + "_Report.pdf," + soReport.SOPaymentDetails[0].SOReference + "_Report.xls";
                                                                                                     bool soReportSent = Global.getInstance().SendNewMailReport(merchantEmails, "Merchant Standing Order Payment Report", "", generateStandingOrderReportRdlc, standingOrderReportAttachmentNames);
                                                                                                     if (soReportSent)
                                                                                                     {

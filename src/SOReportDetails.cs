@@ -6,7 +6,7 @@ namespace elriDor
     /// <summary>
     /// Holds a standing order's payment details, and finds the customization of the merchant they belong to.
     /// </summary>
-    public class MyClass
+    public class SOReportDetails
     {
         public List<SOPaymentDetail> SOPaymentDetails { get; set; }
 
