@@ -2239,7 +2239,7 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
                     int j;
                     for (j = 1; j <= 153; j++)
                     {
-                        strchar = strMessage.Substring((int)(j - 1), 1);
+                        strchar = strMessage.Substring(j - 1, 1);
                         lngasciichar = Microsoft.VisualBasic.Strings.Asc(strchar);
                         strasciihex = Microsoft.VisualBasic.Conversion.Hex(lngasciichar);
                         if (strasciihex.Length < 2)
@@ -2264,7 +2264,7 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
                     }
                     for (j = 154; j <= intEndtochar; j++)
                     {
-                        strchar = strMessage.Substring((int)(j - 1), 1);
+                        strchar = strMessage.Substring(j - 1, 1);
                         lngasciichar = Microsoft.VisualBasic.Strings.Asc(strchar);
                         strasciihex = Microsoft.VisualBasic.Conversion.Hex(lngasciichar);
                         if (strasciihex.Length < 2)
@@ -2289,7 +2289,7 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
                     }
                     for (j = 307; j <= intEndtochar; j++)
                     {
-                        strchar = strMessage.Substring((int)(j - 1), 1);
+                        strchar = strMessage.Substring(j - 1, 1);
                         lngasciichar = Microsoft.VisualBasic.Strings.Asc(strchar);
                         strasciihex = Microsoft.VisualBasic.Conversion.Hex(lngasciichar);
                         if (strasciihex.Length < 2)
@@ -2314,7 +2314,7 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
                     }
                     for (j = 460; j <= intEndtochar; j++)
                     {
-                        strchar = strMessage.Substring((int)(j - 1), 1);
+                        strchar = strMessage.Substring(j - 1, 1);
                         lngasciichar = Microsoft.VisualBasic.Strings.Asc(strchar);
                         strasciihex = Microsoft.VisualBasic.Conversion.Hex(lngasciichar);
                         if (strasciihex.Length < 2)
@@ -2339,7 +2339,7 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
                     }
                     for (j = 613; j <= intEndtochar; j++)
                     {
-                        strchar = strMessage.Substring((int)(j - 1), 1);
+                        strchar = strMessage.Substring(j - 1, 1);
                         lngasciichar = Microsoft.VisualBasic.Strings.Asc(strchar);
                         strasciihex = Microsoft.VisualBasic.Conversion.Hex(lngasciichar);
                         if (strasciihex.Length < 2)
@@ -2356,7 +2356,7 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
                     int j;
                     for (j = 766; j <= strMessage.Length; j++)
                     {
-                        strchar = strMessage.Substring((int)(j - 1), 1);
+                        strchar = strMessage.Substring(j - 1, 1);
                         lngasciichar = Microsoft.VisualBasic.Strings.Asc(strchar);
                         strasciihex = Microsoft.VisualBasic.Conversion.Hex(lngasciichar);
                         if (strasciihex.Length < 2)
