@@ -219,9 +219,9 @@ namespace elriDor
                 return isEncrypted;
 
             }
-            catch (Exception err2)
+            catch (Exception err)
             {
-                Log("encryptFile", "ERROR", "Exception message : " + err2.Message , DateTime.Now);
+                Log("encryptFile", "ERROR", "Exception message : " + err.Message , DateTime.Now);
                 return false;
             }
             finally
@@ -259,13 +259,13 @@ namespace elriDor
 
                 if (!api.methodType.Trim().ToLower().Equals("get"))
                 {
-                    byte[] MyData = System.Text.Encoding.UTF8.GetBytes(api.body);
+                    byte[] bodyBytes = System.Text.Encoding.UTF8.GetBytes(api.body);
 
-                    newReq.ContentLength = MyData.Length;
+                    newReq.ContentLength = bodyBytes.Length;
                     newReq.ContentType = api.contentType;
 
                     Stream requestStream = newReq.GetRequestStream();
-                    requestStream.Write(MyData, 0, MyData.Length);
+                    requestStream.Write(bodyBytes, 0, bodyBytes.Length);
                     requestStream.Close();
                 }
                 //update API Request in DB and set value of apiRequestDBId
@@ -702,10 +702,10 @@ namespace elriDor
         }
 
         #region singleton
-        public static Global getInstance(string isEOBD = "")
+        public static Global getInstance(string instanceKey = "")
         {
 
-            if (isEOBD.Equals("true"))
+            if (instanceKey.Equals("true"))
             {
                 if (EOBDSelfInstance == null)
                 {
@@ -713,7 +713,7 @@ namespace elriDor
                 }
                 return EOBDSelfInstance;
             }
-            else if (isEOBD.Equals("false"))
+            else if (instanceKey.Equals("false"))
             {
                 if (RTSelfInstance == null)
                 {
@@ -721,7 +721,7 @@ namespace elriDor
                 }
                 return RTSelfInstance;
             }
-            else if (isEOBD.Equals(""))
+            else if (instanceKey.Equals(""))
             {
                 if (RecSelfInstance == null)
                 {
@@ -729,7 +729,7 @@ namespace elriDor
                 }
                 return RecSelfInstance;
             }
-            else if (isEOBD.Equals("EOW"))
+            else if (instanceKey.Equals("EOW"))
             {
                 if (EOWSelfInstance == null)
                 {
@@ -737,7 +737,7 @@ namespace elriDor
                 }
                 return EOWSelfInstance;
             }
-            else if (isEOBD.Equals("Scheduled"))
+            else if (instanceKey.Equals("Scheduled"))
             {
                 if (ScheduledSelfInstance == null)
                 {
@@ -1425,18 +1425,18 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
                                     else
                                     {
                                         bool priorityCorrectness = false;
-                                        Predicate<WindowsServiceDescription> predicate2 = null;
-                                        WindowsServiceDescription srvObject2 = null;
+                                        Predicate<WindowsServiceDescription> higherPriorityPredicate = null;
+                                        WindowsServiceDescription higherPrioritySrvObject = null;
 
                                         //i starts from 1 to srvObject.priority -1
                                         for (int i = 1; i < srvObject.priority; i++)
                                         {
-                                            predicate2 = s => s.priority == i;
-                                            srvObject2 = elriDorServicesList.Find(predicate2);
+                                            higherPriorityPredicate = s => s.priority == i;
+                                            higherPrioritySrvObject = elriDorServicesList.Find(higherPriorityPredicate);
 
-                                            if (srvObject2 != null)
+                                            if (higherPrioritySrvObject != null)
                                             {
-                                                if (srvObject2.srv_dateProcessed.AddMinutes(srv_minutesToNotifyMaintenance) <= DateTime.Now)
+                                                if (higherPrioritySrvObject.srv_dateProcessed.AddMinutes(srv_minutesToNotifyMaintenance) <= DateTime.Now)
                                                 {
                                                     priorityCorrectness = true;
                                                 }
@@ -4325,7 +4325,7 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
                     {
                         type = SOPaymentDetails[j].type;
 
-                        DataRow row1 = dt.Tables["SOPaymentDetails"].NewRow();
+                        DataRow row = dt.Tables["SOPaymentDetails"].NewRow();
                         System.Text.RegularExpressions.Regex regEx = new System.Text.RegularExpressions.Regex(@"[0-9]{4}[/][0-9][0-9][/][0-9][0-9] [0-2][0-9]:[0-5][0-9]", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                         System.Text.RegularExpressions.Match matches = regEx.Match(SOPaymentDetails[j].TranDateTime);
 
@@ -4334,41 +4334,41 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
 
                         if (matches.Success)
                         {
-                            row1["TranDate"] = lstrData[0];
-                            row1["TranTime"] = lstrData[1];
-                            row1["DateTime"] = SOPaymentDetails[j].DateTime;
-                            row1["SOReference"] = SOPaymentDetails[j].SOReference;
-                            row1["GrossAmount"] = decimal.Parse(SOPaymentDetails[j].GrossAmount.ToString("#0.00##"));
-                            row1["CommissionValue"] = decimal.Parse(SOPaymentDetails[j].CommissionValue.ToString("#0.00##"));
-                            row1["NetAmount"] = decimal.Parse(SOPaymentDetails[j].NetAmount.ToString("#0.00##"));
-                            row1["MerchantName"] = SOPaymentDetails[j].MerchantName;
-                            row1["MerchantID"] = SOPaymentDetails[j].MerchantID;
-                            row1["TranID"] = SOPaymentDetails[j].TranID;
-                            row1["TranSimID"] = SOPaymentDetails[j].TranSimID;
-                            row1["Tips"] = decimal.Parse(SOPaymentDetails[j].Tips).ToString("#0.00##");
-                            row1["Amount"] = decimal.Parse(SOPaymentDetails[j].Amount).ToString("#0.00##");
-                            row1["ImageURL"] = "file:///" + SOPaymentDetails[j].ImageURL.Replace("/", "\\");
-                            row1["PaymentMode"] = SOPaymentDetails[j].PaymentMode;
-                            row1["BeneficiaryIBAN"] = SOPaymentDetails[j].BeneficiaryIBAN;
-                            row1["BankName"] = SOPaymentDetails[j].BankName;
-                            row1["BeneficiaryName"] = SOPaymentDetails[j].BeneficiaryName;
-                            row1["MerchantEmail"] = SOPaymentDetails[j].MerchantEmail;
-                            row1["NbrOfTransactions"] = SOPaymentDetails[j].NbrOfTransactions;
-                            row1["Currency"] = SOPaymentDetails[j].Currency;
-                            row1["Branch"] = SOPaymentDetails[j].Branch;
-                            row1["MerchantUser"] = SOPaymentDetails[j].MerchantUser;
-                            row1["senderName"] = SOPaymentDetails[j].SenderName;
-                            row1["senderPhone"] = SOPaymentDetails[j].SenderPhone;
-                            row1["MerchantUserType"] = SOPaymentDetails[j].MerchantUserType;
-                            row1["commission"] = SOPaymentDetails[j].commission;
-                            row1["ReasonForTransfer"] = SOPaymentDetails[j].ReasonForTransfer;
-                            row1["ReferenceNo"] = SOPaymentDetails[j].ReferenceNo;
-                            row1["ReceiverName"] = SOPaymentDetails[j].ReceiverName;
-                            row1["PAClass"] = SOPaymentDetails[j].PAClass;
-                            row1["PAEvent"] = SOPaymentDetails[j].PAEvent;
-                            row1["PAStudentFLName"] = SOPaymentDetails[j].PAStudentFLName;
-                            row1["PAQuantity"] = SOPaymentDetails[j].PAQuantity;
-                            dt.Tables["SOPaymentDetails"].Rows.Add(row1);
+                            row["TranDate"] = lstrData[0];
+                            row["TranTime"] = lstrData[1];
+                            row["DateTime"] = SOPaymentDetails[j].DateTime;
+                            row["SOReference"] = SOPaymentDetails[j].SOReference;
+                            row["GrossAmount"] = decimal.Parse(SOPaymentDetails[j].GrossAmount.ToString("#0.00##"));
+                            row["CommissionValue"] = decimal.Parse(SOPaymentDetails[j].CommissionValue.ToString("#0.00##"));
+                            row["NetAmount"] = decimal.Parse(SOPaymentDetails[j].NetAmount.ToString("#0.00##"));
+                            row["MerchantName"] = SOPaymentDetails[j].MerchantName;
+                            row["MerchantID"] = SOPaymentDetails[j].MerchantID;
+                            row["TranID"] = SOPaymentDetails[j].TranID;
+                            row["TranSimID"] = SOPaymentDetails[j].TranSimID;
+                            row["Tips"] = decimal.Parse(SOPaymentDetails[j].Tips).ToString("#0.00##");
+                            row["Amount"] = decimal.Parse(SOPaymentDetails[j].Amount).ToString("#0.00##");
+                            row["ImageURL"] = "file:///" + SOPaymentDetails[j].ImageURL.Replace("/", "\\");
+                            row["PaymentMode"] = SOPaymentDetails[j].PaymentMode;
+                            row["BeneficiaryIBAN"] = SOPaymentDetails[j].BeneficiaryIBAN;
+                            row["BankName"] = SOPaymentDetails[j].BankName;
+                            row["BeneficiaryName"] = SOPaymentDetails[j].BeneficiaryName;
+                            row["MerchantEmail"] = SOPaymentDetails[j].MerchantEmail;
+                            row["NbrOfTransactions"] = SOPaymentDetails[j].NbrOfTransactions;
+                            row["Currency"] = SOPaymentDetails[j].Currency;
+                            row["Branch"] = SOPaymentDetails[j].Branch;
+                            row["MerchantUser"] = SOPaymentDetails[j].MerchantUser;
+                            row["senderName"] = SOPaymentDetails[j].SenderName;
+                            row["senderPhone"] = SOPaymentDetails[j].SenderPhone;
+                            row["MerchantUserType"] = SOPaymentDetails[j].MerchantUserType;
+                            row["commission"] = SOPaymentDetails[j].commission;
+                            row["ReasonForTransfer"] = SOPaymentDetails[j].ReasonForTransfer;
+                            row["ReferenceNo"] = SOPaymentDetails[j].ReferenceNo;
+                            row["ReceiverName"] = SOPaymentDetails[j].ReceiverName;
+                            row["PAClass"] = SOPaymentDetails[j].PAClass;
+                            row["PAEvent"] = SOPaymentDetails[j].PAEvent;
+                            row["PAStudentFLName"] = SOPaymentDetails[j].PAStudentFLName;
+                            row["PAQuantity"] = SOPaymentDetails[j].PAQuantity;
+                            dt.Tables["SOPaymentDetails"].Rows.Add(row);
                         }
                         else
                         {
@@ -4594,13 +4594,13 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
                     if (!string.IsNullOrEmpty(AttachementPath))
                     {
 
-                        string[] filesStreamedData = AttachementPath.Split(new string[] { "," }, StringSplitOptions.None);
-                        string[] fileSplitted2 = AttName.Split(new string[] { "," }, StringSplitOptions.None);
+                        string[] attachmentPaths = AttachementPath.Split(new string[] { "," }, StringSplitOptions.None);
+                        string[] attachmentNames = AttName.Split(new string[] { "," }, StringSplitOptions.None);
 
-                        for (int i = 0; i < filesStreamedData.Count(); i++)
+                        for (int i = 0; i < attachmentPaths.Count(); i++)
                         {
-                            FileStreamData = File.OpenRead(filesStreamedData[i]);
-                            System.Net.Mail.Attachment attachment = new System.Net.Mail.Attachment(FileStreamData, fileSplitted2[i]);
+                            FileStreamData = File.OpenRead(attachmentPaths[i]);
+                            System.Net.Mail.Attachment attachment = new System.Net.Mail.Attachment(FileStreamData, attachmentNames[i]);
 
                             mail.Attachments.Add(attachment);
                         }

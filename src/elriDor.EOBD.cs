@@ -219,11 +219,11 @@ namespace elriDor
                                                     }
 
 
-                                                    List<SOPaymentRecord> aidsPaymentRecords = Global.getInstance("true").getMerchantPaymentsHistory("EOBD");
+                                                    List<SOPaymentRecord> paymentRecords = Global.getInstance("true").getMerchantPaymentsHistory("EOBD");
                                                     // No unpaid records is a normal outcome. It is
                                                     // logged as a warning and the configured delay is
                                                     // kept.
-                                                    if (aidsPaymentRecords != null && aidsPaymentRecords.Count > 0)
+                                                    if (paymentRecords != null && paymentRecords.Count > 0)
                                                     {
 
                                                         Dictionary<string, decimal> commissionCumulations = Global.getInstance("true").getMerchantCommissionCumulation();
@@ -233,7 +233,7 @@ namespace elriDor
                                                             // key field must match, so the same SO with a
                                                             // different ExecutionDateOfPayment or
                                                             // LastSOExecutionDate forms its own group.
-                                                            List<SOPaymentRecord> groupedRecords = aidsPaymentRecords.GroupBy(pr => new	{ pr.BeneficiaryAccount
+                                                            List<SOPaymentRecord> groupedRecords = paymentRecords.GroupBy(pr => new	{ pr.BeneficiaryAccount
                                                                                                                                           ,pr.BeneficiaryBank
                                                                                                                                           ,pr.BeneficiaryName
                                                                                                                                           ,pr.ChargingOption
@@ -339,7 +339,7 @@ namespace elriDor
                                                                             // merchant, SO, beneficiary IBAN and execution date.
                                                                             // The IBAN match ignores case and surrounding spaces.
                                                                             // These ids are what gets marked reconciled.
-                                                                            List<SOPaymentRecord> MapToTransactions = aidsPaymentRecords.FindAll(predicate);
+                                                                            List<SOPaymentRecord> MapToTransactions = paymentRecords.FindAll(predicate);
                                                                             string mapToTransactionsIds = "";
                                                                             foreach (SOPaymentRecord record in MapToTransactions)
                                                                             {

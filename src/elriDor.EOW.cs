@@ -68,23 +68,23 @@ namespace elriDor
                 EOWTimer.Enabled = false;
                 EOWTimerTick++;
                 Global.getInstance("EOW").Log("EOWPROCESS", "IN", "CURRENT EOW TICK = " + EOWTimerTick, DateTime.Now);
-                SOExec_Config SOConfig1 = Global.getInstance("EOW").getSOConfig();
-                if (SOConfig1 != null && SOConfig1.srv_EOWMsTimeDelay != 0)
+                SOExec_Config soConfig = Global.getInstance("EOW").getSOConfig();
+                if (soConfig != null && soConfig.srv_EOWMsTimeDelay != 0)
                 {
                     Dictionary<string, object> soConfigUtilities = new Dictionary<string, object>();
-                    soConfigUtilities.Add("srv_RTMsTimeDelay", SOConfig1.srv_RTMsTimeDelay);
-                    soConfigUtilities.Add("srv_EOWMsTimeDelay", SOConfig1.srv_EOWMsTimeDelay);
-                    soConfigUtilities.Add("srv_EOBDMsTimeDelay", SOConfig1.srv_EOBDMsTimeDelay);
-                    soConfigUtilities.Add("srv_RecMsTimeDelay", SOConfig1.srv_RecMsTimeDelay);
-                    soConfigUtilities.Add("srv_ScheduledMsTimeDelay", SOConfig1.srv_ScheduledMsTimeDelay);
-                    soConfigUtilities.Add("srv_autoSwitch", SOConfig1.srv_autoSwitch);
-                    soConfigUtilities.Add("EOWTime", SOConfig1.EOWTime);
-                    soConfigUtilities.Add("EOBDTime", SOConfig1.EOBDTime);
-                    soConfigUtilities.Add("ScheduledTime", SOConfig1.ScheduledTime);
-                    soConfigUtilities.Add("EOWDay", SOConfig1.EOWDay);
-                    soConfigUtilities.Add("ExtTrsfTime", SOConfig1.ExtTrsfTime);
-                    soConfigUtilities.Add("srv_minutesToNotifyMaintenance", SOConfig1.srv_minutesToNotifyMaintenance);
-                    soConfigUtilities.Add("ContactPhoneNumber", SOConfig1.ContactPhoneNumber);
+                    soConfigUtilities.Add("srv_RTMsTimeDelay", soConfig.srv_RTMsTimeDelay);
+                    soConfigUtilities.Add("srv_EOWMsTimeDelay", soConfig.srv_EOWMsTimeDelay);
+                    soConfigUtilities.Add("srv_EOBDMsTimeDelay", soConfig.srv_EOBDMsTimeDelay);
+                    soConfigUtilities.Add("srv_RecMsTimeDelay", soConfig.srv_RecMsTimeDelay);
+                    soConfigUtilities.Add("srv_ScheduledMsTimeDelay", soConfig.srv_ScheduledMsTimeDelay);
+                    soConfigUtilities.Add("srv_autoSwitch", soConfig.srv_autoSwitch);
+                    soConfigUtilities.Add("EOWTime", soConfig.EOWTime);
+                    soConfigUtilities.Add("EOBDTime", soConfig.EOBDTime);
+                    soConfigUtilities.Add("ScheduledTime", soConfig.ScheduledTime);
+                    soConfigUtilities.Add("EOWDay", soConfig.EOWDay);
+                    soConfigUtilities.Add("ExtTrsfTime", soConfig.ExtTrsfTime);
+                    soConfigUtilities.Add("srv_minutesToNotifyMaintenance", soConfig.srv_minutesToNotifyMaintenance);
+                    soConfigUtilities.Add("ContactPhoneNumber", soConfig.ContactPhoneNumber);
                     Global.getInstance("EOW").setSOConfigUtilities(soConfigUtilities);
 
                     EOWTimer.Interval = Global.getInstance("EOW").srv_EOWMsTimeDelay;
@@ -536,12 +536,12 @@ namespace elriDor
                     EOWTimer.Enabled = true;
                 }
             }
-            catch (Exception e3)
+            catch (Exception ex)
             {
                 // Any exception, including parse errors or missing dictionary keys, reschedules
                 // the timer with the default delay.
                 EOWTimer.Interval = Global.getInstance("EOW").defaultEOWTimerDelay;
-                Global.getInstance("EOW").Log("EOWPROCESS", "ERROR", "Exception Message : " + e3.Message, DateTime.Now);
+                Global.getInstance("EOW").Log("EOWPROCESS", "ERROR", "Exception Message : " + ex.Message, DateTime.Now);
                 EOWTimer.Enabled = true;
             }
             finally

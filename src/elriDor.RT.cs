@@ -156,8 +156,8 @@ namespace elriDor
                                             // empty or null list is a normal idle tick, so
                                             // exitProcess stays false and the configured delay is
                                             // kept.
-                                            List<SOPaymentRecord> SORTTransactionsPRList = Global.getInstance("false").getMerchantPaymentsHistory("RT");
-                                            if (SORTTransactionsPRList != null && SORTTransactionsPRList.Count != 0)
+                                            List<SOPaymentRecord> paymentRecords = Global.getInstance("false").getMerchantPaymentsHistory("RT");
+                                            if (paymentRecords != null && paymentRecords.Count != 0)
                                             {
                                                 Dictionary<string, decimal> commissionCumulations = Global.getInstance("false").getMerchantCommissionCumulation();
                                                 if (commissionCumulations != null && commissionCumulations.Count != 0)
@@ -172,7 +172,7 @@ namespace elriDor
                                                     // The merchant lookup uses the indexer, so a
                                                     // merchant missing from the totals throws
                                                     // KeyNotFoundException.
-                                                    SORTTransactionsPRList = SORTTransactionsPRList.Select(pr => new SOPaymentRecord()
+                                                    paymentRecords = paymentRecords.Select(pr => new SOPaymentRecord()
                                                     {
                                                         SOID = pr.SOID,
                                                         MerchantID = pr.MerchantID,
@@ -215,20 +215,20 @@ namespace elriDor
                                                         // until LastSOExecutionDate + limit days <= now. A
                                                         // null Amount counts as "0". A merchant missing from
                                                         // SOMinAmounts throws.
-                                                        SORTTransactionsPRList = SORTTransactionsPRList.Where(r => (decimal.Parse((r.Amount ?? "0")) - r.Tips
+                                                        paymentRecords = paymentRecords.Where(r => (decimal.Parse((r.Amount ?? "0")) - r.Tips
                                                                 - Math.Ceiling((decimal.Parse((r.Amount ?? "0")) - r.Tips) * (r.Commission / 100) * 100) / 100 + r.Tips >= SOMinAmounts[r.MerchantID.ToString()])
                                                                 || r.LastSOExecutionDate.AddDays(r.SOMinAmount_LimitDays) <= DateTime.Now).ToList(); ;
                                                         if (!exitProcess)
                                                         {
-                                                            decimal amountsSum = SORTTransactionsPRList.Select(r => decimal.Parse((r.Amount ?? "0")) - r.Tips
+                                                            decimal amountsSum = paymentRecords.Select(r => decimal.Parse((r.Amount ?? "0")) - r.Tips
                                                                 - Math.Ceiling((decimal.Parse((r.Amount ?? "0")) - r.Tips) * (r.Commission / 100) * 100) / 100 + r.Tips).Sum();
-                                                            int countAll = SORTTransactionsPRList.Count();
+                                                            int countAll = paymentRecords.Count();
                                                             StandingOrder merchantSO = null;
                                                             bool notifyLog = false;
                                                             string errMSG = "", successMsg = "";
                                                             // No record left after the filter means nothing was
                                                             // executed, so the "executed" mail is not sent.
-                                                            bool eodbProcessed = countAll != 0;
+                                                            bool processed = countAll != 0;
                                                             int countAPIFailed = 0;
                                                             int countDBFailed = 0;
                                                             int countExecuted = 0;
@@ -237,7 +237,7 @@ namespace elriDor
                                                             // Each record is handled on its own. A failure only
                                                             // updates the counters and the messages, so the
                                                             // remaining records are still attempted.
-                                                            for (int j = 0; j < SORTTransactionsPRList.Count; j++)
+                                                            for (int j = 0; j < paymentRecords.Count; j++)
                                                             {
                                                                 // The per-record messages are cleared so an earlier
                                                                 // record's text is not reported for this one.
@@ -255,7 +255,7 @@ namespace elriDor
                                                                 // 10. A record whose beneficiary matches this
                                                                 // account is not paid and is logged as an error
                                                                 // instead.
-                                                                if (!IXRIRIODecrypted.Substring(IXRIRIODecrypted.Length - 10).Equals(SORTTransactionsPRList[j].BeneficiaryAccount.Substring(SORTTransactionsPRList[j].BeneficiaryAccount.Length - 10)))
+                                                                if (!IXRIRIODecrypted.Substring(IXRIRIODecrypted.Length - 10).Equals(paymentRecords[j].BeneficiaryAccount.Substring(paymentRecords[j].BeneficiaryAccount.Length - 10)))
                                                                 {
                                                                     // Beneficiaries whose bank name contains "ASTRO" are
                                                                     // paid on any tick. Other banks are paid only during
@@ -263,12 +263,12 @@ namespace elriDor
                                                                     // business day. Otherwise they are counted as
                                                                     // pending and retried on later ticks. int.Parse
                                                                     // throws if ExtTrsfTime is not a whole number.
-                                                                    if (SORTTransactionsPRList[j].BankName.ToUpper().Contains("ASTRO") || (!SORTTransactionsPRList[j].BankName.ToUpper().Contains("ASTRO") && DateTime.Now.Hour == int.Parse(Global.getInstance("false").ExtTrsfTime) && Global.getInstance("false").IsBusinessDay(DateTime.Now)))
+                                                                    if (paymentRecords[j].BankName.ToUpper().Contains("ASTRO") || (!paymentRecords[j].BankName.ToUpper().Contains("ASTRO") && DateTime.Now.Hour == int.Parse(Global.getInstance("false").ExtTrsfTime) && Global.getInstance("false").IsBusinessDay(DateTime.Now)))
                                                                     {
                                                                         // MapToTrans is set before initiatePayment because
                                                                         // the rebuilt records do not carry it over.
-                                                                        SORTTransactionsPRList[j].MapToTrans = SORTTransactionsPRList[j].TransactionUniqueNumber;
-                                                                        string resultProcess = Global.getInstance("false").initiatePayment(SORTTransactionsPRList[j], "RT");
+                                                                        paymentRecords[j].MapToTrans = paymentRecords[j].TransactionUniqueNumber;
+                                                                        string resultProcess = Global.getInstance("false").initiatePayment(paymentRecords[j], "RT");
                                                                         // Success is recognised only by this substring in
                                                                         // the returned text. Any other result, including a
                                                                         // partial one, counts as an API failure and is sent
@@ -276,10 +276,10 @@ namespace elriDor
                                                                         if (resultProcess.Contains("Payment Initiation And Submission Completed"))
                                                                         {
                                                                             merchantSO = new StandingOrder();
-                                                                            merchantSO.IBAN = SORTTransactionsPRList[j].BeneficiaryAccount;
-                                                                            merchantSO.MapToTrans = SORTTransactionsPRList[j].TransactionUniqueNumber;
-                                                                            merchantSO.MerchantID = SORTTransactionsPRList[j].MerchantID;
-                                                                            merchantSO.MerchantSOID = SORTTransactionsPRList[j].SOID;
+                                                                            merchantSO.IBAN = paymentRecords[j].BeneficiaryAccount;
+                                                                            merchantSO.MapToTrans = paymentRecords[j].TransactionUniqueNumber;
+                                                                            merchantSO.MerchantID = paymentRecords[j].MerchantID;
+                                                                            merchantSO.MerchantSOID = paymentRecords[j].SOID;
                                                                             merchantSO.SOType = "RT";
                                                                             merchantSO.XLSFilePath = "";
 
@@ -290,10 +290,10 @@ namespace elriDor
                                                                             // 10.01 at 1.5% gives 15.015 cents, which becomes
                                                                             // 0.16. Unlike the filter, a null Amount makes
                                                                             // decimal.Parse throw here.
-                                                                            decimal SPAmount = decimal.Parse(SORTTransactionsPRList[j].Amount) - SORTTransactionsPRList[j].Tips;
-                                                                            decimal SCommission = Math.Ceiling(SPAmount * (SORTTransactionsPRList[j].Commission / 100) * 100) / 100;
+                                                                            decimal SPAmount = decimal.Parse(paymentRecords[j].Amount) - paymentRecords[j].Tips;
+                                                                            decimal SCommission = Math.Ceiling(SPAmount * (paymentRecords[j].Commission / 100) * 100) / 100;
                                                                             decimal Samount = (SPAmount - SCommission);
-                                                                            decimal STips = SORTTransactionsPRList[j].Tips;
+                                                                            decimal STips = paymentRecords[j].Tips;
                                                                             // Tips are passed on in full. TotalAmount is the
                                                                             // payout after commission plus the tips.
                                                                             decimal Stotaltransaction = Samount + STips;
@@ -304,7 +304,7 @@ namespace elriDor
                                                                             // transaction, so the transaction number doubles as
                                                                             // the SO unique number.
                                                                             merchantSO.TotalNbrOfRecords = 1;
-                                                                            merchantSO.SOUniqueNumber = SORTTransactionsPRList[j].TransactionUniqueNumber;
+                                                                            merchantSO.SOUniqueNumber = paymentRecords[j].TransactionUniqueNumber;
 
                                                                             // Only a result of "true" (ignoring case and spaces)
                                                                             // counts as recorded. Anything else counts as a DB
@@ -314,11 +314,11 @@ namespace elriDor
                                                                             // A status of 1 marks the transaction as reconciled. The
                                                                             // payment has gone out, so this runs whether or not the
                                                                             // standing order was recorded.
-                                                                            string resMarkTransactionAsReconciled = Global.getInstance("false").updateTransactionReconciliationStatus(SORTTransactionsPRList[j].TransactionUniqueNumber, 1);
+                                                                            string resMarkTransactionAsReconciled = Global.getInstance("false").updateTransactionReconciliationStatus(paymentRecords[j].TransactionUniqueNumber, 1);
                                                                             if (string.IsNullOrEmpty(resMarkTransactionAsReconciled) || resMarkTransactionAsReconciled.Trim().ToLower().Equals("false")
                                                                                 || resMarkTransactionAsReconciled.Trim().ToLower().Equals("error"))
                                                                             {
-                                                                                Global.getInstance("false").Log("RTPROCESS", "WARNING", "Failed to update isReconciled  for transaction transimid : " + SORTTransactionsPRList[j].TransactionUniqueNumber + ". Check Why Could not update", DateTime.Now);
+                                                                                Global.getInstance("false").Log("RTPROCESS", "WARNING", "Failed to update isReconciled  for transaction transimid : " + paymentRecords[j].TransactionUniqueNumber + ". Check Why Could not update", DateTime.Now);
                                                                             }
                                                                             if (resultPushMerchantSO.Trim().ToLower().Equals("true"))
                                                                             {
@@ -340,7 +340,7 @@ namespace elriDor
                                                                                 // A single shortfall on any record stops the plain
                                                                                 // "executed" mail from being sent and switches to
                                                                                 // the counted report instead.
-                                                                                eodbProcessed = false;
+                                                                                processed = false;
                                                                                 countDBFailed++;
                                                                                 notifyLog = true;
                                                                                 errMSG = "SO Not Added";
@@ -348,7 +348,7 @@ namespace elriDor
                                                                         }
                                                                         else
                                                                         {
-                                                                            eodbProcessed = false;
+                                                                            processed = false;
                                                                             notifyLog = true;
                                                                             errMSG = resultProcess;
                                                                             countAPIFailed++;
@@ -359,7 +359,7 @@ namespace elriDor
                                                                         // The transfer is pending for now, not failed. It is
                                                                         // counted separately and does not raise a
                                                                         // notification.
-                                                                        eodbProcessed = false;
+                                                                        processed = false;
                                                                         exitProcess = false;
                                                                         Global.getInstance("false").Log("RTPROCESS", "WARNING", "Inter Bank Transfer - Waiting for hour  : " + Global.getInstance("false").ExtTrsfTime + " and/or weekdays", DateTime.Now);
                                                                         countPendingTrsf++;
@@ -367,7 +367,7 @@ namespace elriDor
                                                                 }
                                                                 else
                                                                 {
-                                                                    eodbProcessed = false;
+                                                                    processed = false;
                                                                     exitProcess = false;
                                                                     Global.getInstance("false").Log("RTPROCESS", "ERROR", "WALLET IBAN AND NOT REGISTERED AS EOBD SO", DateTime.Now);
                                                                 }
@@ -376,9 +376,9 @@ namespace elriDor
                                                                 {
                                                                     // A record that cannot be handled is reported like a
                                                                     // failed one, and the next record is still attempted.
-                                                                    eodbProcessed = false;
+                                                                    processed = false;
                                                                     notifyLog = true;
-                                                                    errMSG = "Transaction " + SORTTransactionsPRList[j].TransactionUniqueNumber + " : " + recordException.Message;
+                                                                    errMSG = "Transaction " + paymentRecords[j].TransactionUniqueNumber + " : " + recordException.Message;
                                                                 }
                                                                 // Failures are logged and also pushed as a
                                                                 // priority-1 back-office notification. If the push
@@ -409,7 +409,7 @@ namespace elriDor
                                                                 }
                                                             }
                                                             // all the merchant payment records were processed successfully
-                                                            if (eodbProcessed)
+                                                            if (processed)
                                                             {
                                                                 // This mail is sent only when every record passed
                                                                 // every step.

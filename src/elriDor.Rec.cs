@@ -430,9 +430,9 @@ namespace elriDor
                                                                                                 // (any case) or an empty string on failure. Any
                                                                                                 // other value is passed on unchanged as the report
                                                                                                 // content for the email.
-                                                                                                string generateStandingOrderReportRdlc = Global.getInstance().generateRdlcReport(soReport.SOPaymentDetails);
+                                                                                                string reportFilePaths = Global.getInstance().generateRdlcReport(soReport.SOPaymentDetails);
 
-                                                                                                if (!String.IsNullOrEmpty(generateStandingOrderReportRdlc) && !generateStandingOrderReportRdlc.ToLower().Equals("error"))
+                                                                                                if (!String.IsNullOrEmpty(reportFilePaths) && !reportFilePaths.ToLower().Equals("error"))
                                                                                                 {
                                                                                                     string merchantEmails = "";
                                                                                                     // When sendEmailToMerchant is off, the report goes
@@ -455,7 +455,7 @@ namespace elriDor
                                                                                                     // from the first row's SOReference. For example,
                                                                                                     // SO123 gives "SO123_Report.pdf,SO123_Report.xls".
                                                                                                     string standingOrderReportAttachmentNames = soReport.SOPaymentDetails[0].SOReference + "_Report.pdf," + soReport.SOPaymentDetails[0].SOReference + "_Report.xls";
-                                                                                                    bool soReportSent = Global.getInstance().SendNewMailReport(merchantEmails, "Merchant Standing Order Payment Report", "", generateStandingOrderReportRdlc, standingOrderReportAttachmentNames);
+                                                                                                    bool soReportSent = Global.getInstance().SendNewMailReport(merchantEmails, "Merchant Standing Order Payment Report", "", reportFilePaths, standingOrderReportAttachmentNames);
                                                                                                     if (soReportSent)
                                                                                                     {
                                                                                                         reporting = "Sent";

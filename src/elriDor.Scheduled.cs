@@ -129,44 +129,44 @@ namespace elriDor
                                             accounts.Add("IXRIRIOAccountNo", sysAccounts.Find(s => s.Description.ToUpper().Contains("IXRIRIO")).AccountNo);
                                             accounts.Add("IXRIRIODescription", sysAccounts.Find(s => s.Description.ToUpper().Contains("IXRIRIO")).Description);
                                             Global.getInstance("Scheduled").setAccounts(accounts);
-                                            string sSO_isOnProduction = Global.getInstance("Scheduled").isServiceOnProduction();
-                                            if (!String.IsNullOrEmpty(sSO_isOnProduction) && (!sSO_isOnProduction.Equals("error")))
+                                            string isProduction = Global.getInstance("Scheduled").isServiceOnProduction();
+                                            if (!String.IsNullOrEmpty(isProduction) && (!isProduction.Equals("error")))
                                             {
                                                 Dictionary<string, Object> ScheduledServiceOptions = new Dictionary<string, Object>();
                                                 // bool.Parse only accepts "true" or "false",
                                                 // ignoring case. Any other non-"error" value throws.
-                                                ScheduledServiceOptions.Add("isProduction", bool.Parse(sSO_isOnProduction));
+                                                ScheduledServiceOptions.Add("isProduction", bool.Parse(isProduction));
                                                 Global.getInstance("Scheduled").setServiceUtilities(ScheduledServiceOptions);
                                                 List<Utility> appUtilities = Global.getInstance("Scheduled").getAppUtilities();
                                                 if (appUtilities != null && appUtilities.Count != 0)
                                                 {
-                                                    Dictionary<string, string> platformIndependant = new Dictionary<string, string>();
+                                                    Dictionary<string, string> utilities = new Dictionary<string, string>();
                                                     // Each key needs both a non-production row and a
                                                     // production row. A missing row makes Find return
                                                     // null, and .utilityValue then throws.
-                                                    platformIndependant.Add("astroBankApiURI", appUtilities.Find(u => u.utilityKey.Equals("astroBankApiURL") && !u.isProduction).utilityValue);
-                                                    platformIndependant.Add("PRODUCTION_astroBankApiURI", appUtilities.Find(u => u.utilityKey.Equals("astroBankApiURL") && u.isProduction).utilityValue);
-                                                    platformIndependant.Add("client_id", appUtilities.Find(u => u.utilityKey.Equals("client_id") && !u.isProduction).utilityValue);
-                                                    platformIndependant.Add("PRODUCTION_client_id", appUtilities.Find(u => u.utilityKey.Equals("client_id") && u.isProduction).utilityValue);
-                                                    platformIndependant.Add("client_secret", appUtilities.Find(u => u.utilityKey.Equals("client_secret") && !u.isProduction).utilityValue);
-                                                    platformIndependant.Add("PRODUCTION_client_secret", appUtilities.Find(u => u.utilityKey.Equals("client_secret") && u.isProduction).utilityValue);
-                                                    platformIndependant.Add("grant_type", appUtilities.Find(u => u.utilityKey.Equals("grant_type") && !u.isProduction).utilityValue);
-                                                    platformIndependant.Add("PRODUCTION_grant_type", appUtilities.Find(u => u.utilityKey.Equals("grant_type") && u.isProduction).utilityValue);
-                                                    platformIndependant.Add("scope", appUtilities.Find(u => u.utilityKey.Equals("scope") && !u.isProduction).utilityValue);
-                                                    platformIndependant.Add("PRODUCTION_scope", appUtilities.Find(u => u.utilityKey.Equals("scope") && u.isProduction).utilityValue);
-                                                    platformIndependant.Add("username", appUtilities.Find(u => u.utilityKey.Equals("username") && !u.isProduction).utilityValue);
-                                                    platformIndependant.Add("PRODUCTION_username", appUtilities.Find(u => u.utilityKey.Equals("username") && u.isProduction).utilityValue);
-                                                    platformIndependant.Add("password", appUtilities.Find(u => u.utilityKey.Equals("password") && !u.isProduction).utilityValue);
-                                                    platformIndependant.Add("PRODUCTION_password", appUtilities.Find(u => u.utilityKey.Equals("password") && u.isProduction).utilityValue);
-                                                    platformIndependant.Add("POSTToken", appUtilities.Find(u => u.utilityKey.Equals("POSTToken") && !u.isProduction).utilityValue);
-                                                    platformIndependant.Add("PRODUCTION_POSTToken", appUtilities.Find(u => u.utilityKey.Equals("POSTToken") && u.isProduction).utilityValue);
-                                                    platformIndependant.Add("POSTInitiatePayment", appUtilities.Find(u => u.utilityKey.Equals("POSTInitiatePayment") && !u.isProduction).utilityValue);
-                                                    platformIndependant.Add("PRODUCTION_POSTInitiatePayment", appUtilities.Find(u => u.utilityKey.Equals("POSTInitiatePayment") && u.isProduction).utilityValue);
-                                                    platformIndependant.Add("POSTSubmitPayment", appUtilities.Find(u => u.utilityKey.Equals("POSTSubmitPayment") && !u.isProduction).utilityValue);
-                                                    platformIndependant.Add("PRODUCTION_POSTSubmitPayment", appUtilities.Find(u => u.utilityKey.Equals("POSTSubmitPayment") && u.isProduction).utilityValue);
-                                                    platformIndependant.Add("GETPayment", appUtilities.Find(u => u.utilityKey.Equals("GETPayment") && !u.isProduction).utilityValue);
-                                                    platformIndependant.Add("PRODUCTION_GETPayment", appUtilities.Find(u => u.utilityKey.Equals("GETPayment") && u.isProduction).utilityValue);
-                                                    Global.getInstance("Scheduled").setUtilities(platformIndependant);
+                                                    utilities.Add("astroBankApiURI", appUtilities.Find(u => u.utilityKey.Equals("astroBankApiURL") && !u.isProduction).utilityValue);
+                                                    utilities.Add("PRODUCTION_astroBankApiURI", appUtilities.Find(u => u.utilityKey.Equals("astroBankApiURL") && u.isProduction).utilityValue);
+                                                    utilities.Add("client_id", appUtilities.Find(u => u.utilityKey.Equals("client_id") && !u.isProduction).utilityValue);
+                                                    utilities.Add("PRODUCTION_client_id", appUtilities.Find(u => u.utilityKey.Equals("client_id") && u.isProduction).utilityValue);
+                                                    utilities.Add("client_secret", appUtilities.Find(u => u.utilityKey.Equals("client_secret") && !u.isProduction).utilityValue);
+                                                    utilities.Add("PRODUCTION_client_secret", appUtilities.Find(u => u.utilityKey.Equals("client_secret") && u.isProduction).utilityValue);
+                                                    utilities.Add("grant_type", appUtilities.Find(u => u.utilityKey.Equals("grant_type") && !u.isProduction).utilityValue);
+                                                    utilities.Add("PRODUCTION_grant_type", appUtilities.Find(u => u.utilityKey.Equals("grant_type") && u.isProduction).utilityValue);
+                                                    utilities.Add("scope", appUtilities.Find(u => u.utilityKey.Equals("scope") && !u.isProduction).utilityValue);
+                                                    utilities.Add("PRODUCTION_scope", appUtilities.Find(u => u.utilityKey.Equals("scope") && u.isProduction).utilityValue);
+                                                    utilities.Add("username", appUtilities.Find(u => u.utilityKey.Equals("username") && !u.isProduction).utilityValue);
+                                                    utilities.Add("PRODUCTION_username", appUtilities.Find(u => u.utilityKey.Equals("username") && u.isProduction).utilityValue);
+                                                    utilities.Add("password", appUtilities.Find(u => u.utilityKey.Equals("password") && !u.isProduction).utilityValue);
+                                                    utilities.Add("PRODUCTION_password", appUtilities.Find(u => u.utilityKey.Equals("password") && u.isProduction).utilityValue);
+                                                    utilities.Add("POSTToken", appUtilities.Find(u => u.utilityKey.Equals("POSTToken") && !u.isProduction).utilityValue);
+                                                    utilities.Add("PRODUCTION_POSTToken", appUtilities.Find(u => u.utilityKey.Equals("POSTToken") && u.isProduction).utilityValue);
+                                                    utilities.Add("POSTInitiatePayment", appUtilities.Find(u => u.utilityKey.Equals("POSTInitiatePayment") && !u.isProduction).utilityValue);
+                                                    utilities.Add("PRODUCTION_POSTInitiatePayment", appUtilities.Find(u => u.utilityKey.Equals("POSTInitiatePayment") && u.isProduction).utilityValue);
+                                                    utilities.Add("POSTSubmitPayment", appUtilities.Find(u => u.utilityKey.Equals("POSTSubmitPayment") && !u.isProduction).utilityValue);
+                                                    utilities.Add("PRODUCTION_POSTSubmitPayment", appUtilities.Find(u => u.utilityKey.Equals("POSTSubmitPayment") && u.isProduction).utilityValue);
+                                                    utilities.Add("GETPayment", appUtilities.Find(u => u.utilityKey.Equals("GETPayment") && !u.isProduction).utilityValue);
+                                                    utilities.Add("PRODUCTION_GETPayment", appUtilities.Find(u => u.utilityKey.Equals("GETPayment") && u.isProduction).utilityValue);
+                                                    Global.getInstance("Scheduled").setUtilities(utilities);
                                                     if (Global.getInstance("Scheduled").isTrace) Global.getInstance("Scheduled").Log("ScheduledPROCESS", "Class member variables", Global.getInstance("Scheduled").getMemberVariables(), DateTime.Now);
                                                     List<SOPaymentRecord> dbMerchantPaymentRecorsToExec = Global.getInstance("Scheduled").getMerchantPaymentsHistory("Scheduled");
                                                     // Only WALLETTOVELTAVEL records are pre-grouped
@@ -377,10 +377,10 @@ namespace elriDor
                                                                     string error = "";
                                                                     string success = "";
                                                                     bool isSuccessful = totalNbrOfRecords != 0;
-                                                                    int noProcessedYet_DurationMissing = 0;
-                                                                    int for_execWallet_APIFailure = 0;
-                                                                    int for_execWallet_DBFailure = 0;
-                                                                    int for_execInterBank_Executed = 0;
+                                                                    int PendingExternalTransferCount = 0;
+                                                                    int DBFailureCount = 0;
+                                                                    int SOSuccessCount = 0;
+                                                                    int APIFailureCount = 0;
                                                                     for (int i = 0; i < groupedRecords.Count; i++)
                                                                     {
                                                                         #region Logic
@@ -433,14 +433,14 @@ namespace elriDor
                                                                             }
                                                                             else
                                                                             {
-                                                                                string _IXRIRIOAccountNo = encDec.AesDecryptString(Global.getInstance("Scheduled").IXRIRIOAccountNo, "");
+                                                                                string ixriRioAccountNo = encDec.AesDecryptString(Global.getInstance("Scheduled").IXRIRIOAccountNo, "");
                                                                                 // The last 10 characters of the decrypted IXRIRIO
                                                                                 // account are compared with those of the
                                                                                 // beneficiary. A match means a wallet IBAN that was
                                                                                 // not flagged as a wallet SO, and it is refused.
                                                                                 // Substring throws if either value is shorter than
                                                                                 // 10 characters.
-                                                                                if (!(_IXRIRIOAccountNo.Substring(_IXRIRIOAccountNo.Length - 10)).Equals(groupedRecords[i].BeneficiaryAccount.Substring(groupedRecords[i].BeneficiaryAccount.Length - 10)))
+                                                                                if (!(ixriRioAccountNo.Substring(ixriRioAccountNo.Length - 10)).Equals(groupedRecords[i].BeneficiaryAccount.Substring(groupedRecords[i].BeneficiaryAccount.Length - 10)))
                                                                                 {
                                                                                     performedResponse = Global.getInstance("Scheduled").initiatePayment(groupedRecords[i], "Scheduled");
                                                                                 }
@@ -459,7 +459,7 @@ namespace elriDor
                                                                             if (performedResponse.Contains("Payment Initiation And Submission Completed") || performedResponse.ToUpper().Equals("SUCCESS"))
                                                                             {
                                                                                 string isPushed = "";
-                                                                                string isReconceilde = "true";
+                                                                                string isReconciled = "true";
                                                                                 string lastSOUpdated = "true";
                                                                                 if (performedResponse.Contains("Payment Initiation And Submission Completed"))
                                                                                 {
@@ -485,8 +485,8 @@ namespace elriDor
                                                                                     // uniqueTransIDs as reconciled in a single call. The
                                                                                     // payment has gone out, so this runs whether or not
                                                                                     // the order was stored.
-                                                                                    isReconceilde = Global.getInstance("Scheduled").updateTransactionReconciliationStatus(uniqueTransIDs.TrimEnd(','), 1);
-                                                                                    if (String.IsNullOrEmpty(isReconceilde) || isReconceilde.Trim().ToLower().Equals("false") || isReconceilde.Trim().ToLower().Equals("error"))
+                                                                                    isReconciled = Global.getInstance("Scheduled").updateTransactionReconciliationStatus(uniqueTransIDs.TrimEnd(','), 1);
+                                                                                    if (String.IsNullOrEmpty(isReconciled) || isReconciled.Trim().ToLower().Equals("false") || isReconciled.Trim().ToLower().Equals("error"))
                                                                                     {
                                                                                         Global.getInstance("Scheduled").Log("ScheduledPROCESS", "WARNING", "Failed to update isReconciled " + " for transaction transimids : " + uniqueTransIDs.TrimEnd(',') + ". Check Why Could not update", DateTime.Now);
                                                                                     }
@@ -501,19 +501,15 @@ namespace elriDor
                                                                                 }
                                                                                 if ((isPushed.Trim().ToLower().Equals("true") && performedResponse.Contains("Payment Initiation And Submission Completed")) || performedResponse.ToUpper().Equals("SUCCESS"))
                                                                                 {
-                                                                                    // This counter counts successful orders, and the
-                                                                                    // report below labels it "executed". Likewise
-                                                                                    // for_execWallet_APIFailure is shown as "DBFailure"
-                                                                                    // and for_execInterBank_Executed as "APIFailure".
-                                                                                    for_execWallet_DBFailure++;
-                                                                                    success = "SO  generated and pushed to SO History. isReconciled :  " + isReconceilde + " , lastSOUpdated : " + lastSOUpdated;
+                                                                                    SOSuccessCount++;
+                                                                                    success = "SO  generated and pushed to SO History. isReconciled :  " + isReconciled + " , lastSOUpdated : " + lastSOUpdated;
                                                                                 }
                                                                                 else
                                                                                 {
                                                                                     isSuccessful = false;
                                                                                     hasAnyError = true;
                                                                                     error = "SO Not Added but " + performedResponse;
-                                                                                    for_execWallet_APIFailure++;
+                                                                                    DBFailureCount++;
                                                                                 }
                                                                             }
                                                                             else
@@ -521,7 +517,7 @@ namespace elriDor
                                                                                 isSuccessful = false;
                                                                                 hasAnyError = true;
                                                                                 error = performedResponse;
-                                                                                for_execInterBank_Executed++;
+                                                                                APIFailureCount++;
                                                                             }
                                                                         }
                                                                         else
@@ -533,7 +529,7 @@ namespace elriDor
                                                                             isSuccessful = false;
                                                                             hasException = false;
                                                                             Global.getInstance("Scheduled").Log("ScheduledPROCESS", "WARNING", "Inter Bank Transfer - Waiting for hour  : " + Global.getInstance("Scheduled").ExtTrsfTime + " and/or weekdays", DateTime.Now);
-                                                                            noProcessedYet_DurationMissing++;
+                                                                            PendingExternalTransferCount++;
                                                                         }
                                                                         }
                                                                         catch (Exception groupException)
@@ -587,14 +583,14 @@ namespace elriDor
                                                                     }
                                                                     else
                                                                     {
-                                                                        if (for_execWallet_DBFailure > 0)
+                                                                        if (SOSuccessCount > 0)
                                                                         {
-                                                                            Global.getInstance("Scheduled").SendNewMailReport(Global.getInstance("Scheduled").emailsToAlert, "Scheduled SO executed", "Scheduled SO results : " + for_execWallet_DBFailure + " executed, "
-                                                                            + for_execWallet_APIFailure + " DBFailure, " + for_execInterBank_Executed + " APIFailure, " + noProcessedYet_DurationMissing + " PendingTrsf", "", "");
+                                                                            Global.getInstance("Scheduled").SendNewMailReport(Global.getInstance("Scheduled").emailsToAlert, "Scheduled SO executed", "Scheduled SO results : " + SOSuccessCount + " executed, "
+                                                                            + DBFailureCount + " DBFailure, " + APIFailureCount + " APIFailure, " + PendingExternalTransferCount + " PendingTrsf", "", "");
                                                                         }
                                                                         else
                                                                         {
-                                                                            Global.getInstance("Scheduled").Log("ScheduledProcess", "LOG ERRORS", "Scheduled SO  report : " + for_execWallet_DBFailure + " executed, " + for_execWallet_APIFailure + " DBFailure, " + for_execInterBank_Executed + " APIFailure, " + noProcessedYet_DurationMissing + " PendingTrsf", DateTime.Now);
+                                                                            Global.getInstance("Scheduled").Log("ScheduledProcess", "LOG ERRORS", "Scheduled SO  report : " + SOSuccessCount + " executed, " + DBFailureCount + " DBFailure, " + APIFailureCount + " APIFailure, " + PendingExternalTransferCount + " PendingTrsf", DateTime.Now);
                                                                         }
                                                                     }
                                                                 }
