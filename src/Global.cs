@@ -1149,8 +1149,7 @@ srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance;
 
         public T deserializeJSON<T>(string str)
         {
-            T result = JSONserializer.Deserialize<T>(str);
-            return result;
+            return JSONserializer.Deserialize<T>(str);
         }
 
         public SOExec_Config getSOConfig()
