@@ -16,7 +16,7 @@ export FAKETIME_NO_CACHE=1
 date '+@%Y-%m-%d %H:%M:%S' > "$FAKETIME_TIMESTAMP_FILE"
 gcc -shared -fPIC -O2 -o "$root/stubs/run/faketime-sleep-fix.so" "$root/tests/faketime-sleep-fix.c" -ldl
 status=0
-LD_PRELOAD="$root/stubs/run/faketime-sleep-fix.so $(ls /usr/lib/*/faketime/libfaketimeMT.so.1 | head -n 1)" mono xunit.console.exe elriDor.Tests.dll -xml results.xml || status=$?
+LD_PRELOAD="$root/stubs/run/faketime-sleep-fix.so $(ls /usr/lib/*/faketime/libfaketimeMT.so.1 | head -n 1)" mono xunit.console.exe elriDor.Tests.dll -noappdomain -xml results.xml || status=$?
 summary=$(grep -o '<assembly [^>]*' results.xml || true)
 count() { echo "$summary" | grep -o " $1=\"[0-9]*\"" | grep -o '[0-9]*'; }
 [ -n "$summary" ] && echo "tests: $(count passed) passed, $(count failed) failed, $(count skipped) skipped"
